@@ -306,8 +306,7 @@ public class PresetService
 }
 
 /// <summary>
-/// Write leaves out the uid; GetAll keeps files written this way, but Delete and uid lookups cannot
-/// match them.
+/// Writes a preset as it is saved on disk, with its uid so Delete and uid lookups find it again.
 /// </summary>
 public class PresetJsonConverter<TData> : JsonConverter<Preset<TData>>
     where TData : class, new()
@@ -352,6 +351,9 @@ public class PresetJsonConverter<TData> : JsonConverter<Preset<TData>>
         var nameConverter = options.PropertyNamingPolicy;
 
         writer.WriteStartObject();
+
+        writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.Uid)) ?? nameof(value.Uid));
+        writer.WriteStringValue(value.Uid);
 
         writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.Name)) ?? nameof(value.Name));
         writer.WriteStringValue(value.Name);
@@ -427,4 +429,28 @@ public class PresetExportJsonConverter<TData> : JsonConverter<Preset<TData>>
 
         writer.WriteEndObject();
     }
+}
+
+/// <summary>
+/// Creates a <see cref="PresetJsonConverter{TData}"/> for each Preset&lt;TData&gt;
+/// </summary>
+public class PresetJsonConverterFactory : JsonConverterFactory
+{
+    public override bool CanConvert(Type typeToConvert)
+        => typeToConvert.IsGenericType && typeToConvert.GetGenericTypeDefinition() == typeof(Preset<>);
+
+    public override JsonConverter CreateConverter(Type typeToConvert, JsonSerializerOptions options)
+        => (JsonConverter)Activator.CreateInstance(typeof(PresetJsonConverter<>).MakeGenericType(typeToConvert.GetGenericArguments()[0]))!;
+}
+
+/// <summary>
+/// Creates a <see cref="PresetExportJsonConverter{TData}"/> for each Preset&lt;TData&gt;
+/// </summary>
+public class PresetExportJsonConverterFactory : JsonConverterFactory
+{
+    public override bool CanConvert(Type typeToConvert)
+        => typeToConvert.IsGenericType && typeToConvert.GetGenericTypeDefinition() == typeof(Preset<>);
+
+    public override JsonConverter CreateConverter(Type typeToConvert, JsonSerializerOptions options)
+        => (JsonConverter)Activator.CreateInstance(typeof(PresetExportJsonConverter<>).MakeGenericType(typeToConvert.GetGenericArguments()[0]))!;
 }

@@ -1,8 +1,8 @@
-namespace PelreZo.Flux.Processors.Local;
-
 using PelreZo.Flux.Interfaces;
 using PelreZo.Flux.Models;
 using System.Globalization;
+
+namespace PelreZo.Flux.Processors.Local;
 
 /// <summary>
 /// Handles building FFmpeg arguments for separate audio tracks

@@ -1,10 +1,10 @@
-namespace PelreZo.Flux.Processors.Local;
-
 using System.Diagnostics;
 using System.Text;
 using PelreZo.Flux.Interfaces;
 using PelreZo.Flux.Models;
 using PelreZo.Flux.Services;
+
+namespace PelreZo.Flux.Processors.Local;
 
 /// <summary>
 /// Local audio processor implementation that uses FFmpeg for audio format conversion

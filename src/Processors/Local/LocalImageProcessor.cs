@@ -70,7 +70,7 @@ public class LocalImageProcessor : LocalProcessor<ImageFluxFile>
         try
         {
             // Handle resizing based on ResizeMode
-            if (options.ResizeMode is not Common.ResizeMode.None && options.ResizeWidth > 0 && options.ResizeHeight > 0)
+            if (options.ResizeMode is not Common.ResizeMode.Off && options.ResizeWidth > 0 && options.ResizeHeight > 0)
             {
                 uint width = (uint)options.ResizeWidth;
                 uint height = (uint)options.ResizeHeight;

@@ -174,7 +174,7 @@ public abstract class LocalProcessor<T> where T : FluxFile
         }
 
         var unprocessed = _fileService.GetAll<T>()
-            .Where(f => f.State == FluxFileState.WaitingForProcessing && f.Processor == ProcessorType.Local)
+            .Where(f => f.State == FluxFileState.Queued && f.Processor == ProcessorType.Local)
             .ToList();
 
         if (unprocessed.Count == 0)
@@ -207,7 +207,7 @@ public abstract class LocalProcessor<T> where T : FluxFile
     {
         // Ignores files of another media type, files not waiting, and files routed to the remote
         // processor, so each processor only queues its own work.
-        if (file is not T tFile || file.State != FluxFileState.WaitingForProcessing || file.Processor != ProcessorType.Local)
+        if (file is not T tFile || file.State != FluxFileState.Queued || file.Processor != ProcessorType.Local)
             return;
 
         _logger.ILog($"New file received: '{tFile.SourceFilePath}' ({tFile.Uid})", tFile.Uid);

@@ -63,7 +63,7 @@ public class AudioProfile
             return $"[Fallback] {Codec.ToUpperInvariant()} {ChannelLayout:0.#}ch @ {BitratePerChannel}k/ch";
         // A null or empty language list is shown as "Any".
         string langs = Languages?.Any() == true ? string.Join(",", Languages) : "Any";
-        string norm = NormalizationMode != AudioNormalizationMode.None
+        string norm = NormalizationMode != AudioNormalizationMode.Off
             ? $" | Norm: {NormalizationMode}" : string.Empty;
         // The sample rate is shown only when above 1, so the default of 0 is left out. For
         // example, 48000 gives " | 48000Hz".

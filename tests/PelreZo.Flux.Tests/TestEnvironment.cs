@@ -1,0 +1,79 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using PelreZo.Flux.Interfaces;
+using PelreZo.Flux.Models;
+using PelreZo.Flux.Services;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PelreZo.Flux.Tests;
+
+/// <summary>
+/// Keeps the program's data folder (ApplicationData follows XDG_CONFIG_HOME) and the test files
+/// in a temporary folder, and holds what the tests share
+/// </summary>
+public static class TestEnvironment
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "pelrezo-flux-tests-" + Environment.ProcessId);
+
+    [ModuleInitializer]
+    public static void Init()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+    }
+
+    /// <summary>
+    /// A fresh work folder for one test
+    /// </summary>
+    public static string NewFolder()
+    {
+        var dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>
+    /// A file service over an empty store, with the logger the program uses
+    /// </summary>
+    public static (FluxFileService Files, ILogger Logger) NewFileService()
+    {
+        File.Delete(Path.Combine(Helpers.DirectoryHelper.DataDirectory, "files.json"));
+        var logger = new Helpers.FileLogger(new SettingsService());
+        return (new FluxFileService(logger), logger);
+    }
+
+    /// <summary>
+    /// Waits until the stored file reaches one of the states
+    /// </summary>
+    public static async Task<T> WaitFor<T>(FluxFileService files, Guid uid, params FluxFileState[] states) where T : FluxFile
+    {
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (DateTime.UtcNow < until)
+        {
+            var file = files.GetAll<T>().FirstOrDefault(f => f.Uid == uid);
+            if (file != null && states.Contains(file.State))
+                return file;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException($"File {uid} did not reach {string.Join("/", states)}");
+    }
+
+    /// <summary>
+    /// Runs ffmpeg or ffprobe and returns its standard output
+    /// </summary>
+    public static string Run(string tool, params string[] args)
+    {
+        var psi = new ProcessStartInfo(tool) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in args)
+            psi.ArgumentList.Add(arg);
+        using var process = Process.Start(psi)!;
+        var stderr = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0)
+            throw new InvalidOperationException($"{tool} failed: {stderr.Result}");
+        return output;
+    }
+}
