@@ -17,12 +17,13 @@ public class AudioTrack : Track
     private readonly int _sourceIndex;
     private readonly int _outputIndex;
     private readonly bool _optional;
+    private readonly bool _forceDefault;
 
     /// <summary>
     /// Initializes a new instance of the AudioTrack class
     /// </summary>
     public AudioTrack(Dictionary<string, object> trackMetadata, AudioSettings audioSettings, AudioProfile profile, 
-                      ILogger logger, Guid fileUid, int sourceIndex, int outputIndex, bool optional = false)
+                      ILogger logger, Guid fileUid, int sourceIndex, int outputIndex, bool optional = false, bool forceDefault = false)
     {
         _trackMetadata = trackMetadata;
         _audioSettings = audioSettings;
@@ -32,6 +33,7 @@ public class AudioTrack : Track
         _sourceIndex = sourceIndex;
         _outputIndex = outputIndex;
         _optional = optional;
+        _forceDefault = forceDefault;
     }
 
     /// <summary>
@@ -134,12 +136,12 @@ public class AudioTrack : Track
     /// </summary>
     private void BuildDisposition(List<string> args)
     {
-        if (string.IsNullOrWhiteSpace(_audioSettings.DefaultTrackLanguage)) 
+        if (string.IsNullOrWhiteSpace(_audioSettings.DefaultTrackLanguage) && !_forceDefault) 
             return;
 
         var trackLanguage = _trackMetadata.GetValueOrDefault("Language")?.ToString() ?? string.Empty;
         // Every track whose language matches is marked default, so more than one can be.
-        if (string.Equals(trackLanguage, _audioSettings.DefaultTrackLanguage, 
+        if (_forceDefault || string.Equals(trackLanguage, _audioSettings.DefaultTrackLanguage, 
                           StringComparison.OrdinalIgnoreCase))
         {
             args.Add($"-disposition:a:{_outputIndex}");

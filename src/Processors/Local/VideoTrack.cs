@@ -236,7 +236,7 @@ public class VideoTrack : Track
 
         // Optimized uses the same quality path as Crf. A zero quality or zero bitrate adds no rate
         // flag, which leaves the encoder's default in effect.
-        if (settingsObj.EncodingMethod is VideoEncodingMethod.Crf or VideoEncodingMethod.Optimized)
+        if (settingsObj.EncodingMethod is VideoEncodingMethod.Quality or VideoEncodingMethod.Optimized)
         {
             if (settingsObj.Quality > 0)
             {
