@@ -39,6 +39,7 @@ public class Program
         // This factory is needed for the same reason: the interface and the concrete type must
         // share one SseService.
         appBuilder.Services.AddSingleton<IPelreZoSseService>(sp => sp.GetRequiredService<SseService>());
+        appBuilder.Services.AddSingleton<HttpClient>();
         appBuilder.Services.AddSingleton<PelreZoService>();
         appBuilder.Services.AddSingleton<IBrowserStateService, BrowserStateService>();
         appBuilder.Services.AddSingleton<IDialogService, DialogService>();

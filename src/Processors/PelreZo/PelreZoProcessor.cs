@@ -110,7 +110,7 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
         {
             // The server expects the lowercase media type name in this query.
             var serverFiles = await PelreZoService.GetServerFiles(_MediaType.ToString().ToLower());
-            var existingFiles = _fileService.GetAll<T>().ToDictionary(f => f.Uid);
+            var existingFiles = _fileService.GetAll<T>().Where(f => f.Processor == ProcessorType.PelreZo).ToDictionary(f => f.Uid);
 
             foreach (var serverFile in serverFiles)
             {
@@ -266,8 +266,9 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
             }
 
             // A successful upload means the server has accepted the job; the local state goes back
-            // to Queued until status events report progress.
-            _fileService.SetState(file, FluxFileState.Queued);
+            // to Queued until status events report progress, unless an event already moved it on.
+            if (file.State == FluxFileState.Uploading)
+                _fileService.SetState(file, FluxFileState.Queued);
         }
         catch (Exception ex)
         {
@@ -390,6 +391,8 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
                 FileShare.ReadWrite);
 
             await stream.CopyToAsync(fileStream);
+            // Closed here so the size read on completion, and any rename, see the whole file.
+            await fileStream.DisposeAsync();
 
             // Set before the rename hook so the override sees the path where the bytes actually
             // landed.
