@@ -42,7 +42,7 @@ public class Program
         appBuilder.Services.AddSingleton<HttpClient>();
         appBuilder.Services.AddSingleton<PelreZoService>();
         appBuilder.Services.AddSingleton<IBrowserStateService, BrowserStateService>();
-        appBuilder.Services.AddSingleton<IDialogService, DialogService>();
+        appBuilder.Services.AddScoped<IDialogService, DialogService>();
         appBuilder.Services.AddSingleton<IModalService, ModalService>();
         appBuilder.Services.AddSingleton<MessageService>();
         appBuilder.Services.AddSingleton<FluxFileService>();

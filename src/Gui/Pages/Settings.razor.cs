@@ -18,7 +18,7 @@ namespace PelreZo.Flux.Gui.Pages;
 /// Includes language selection and server connection settings
 /// </summary>
 [Route("/settings")]
-public class Settings : ComponentBase
+public class Settings : ComponentBase, IDisposable
 {
     /// <summary>
     /// The scoped CSS attribute applied to the elements of this page
@@ -82,6 +82,7 @@ public class Settings : ComponentBase
     /// <inheritdoc />
     protected override void OnInitialized()
     {
+        SettingsService.SetLastPage("/settings");
         LoadTranslations();
         var settings = SettingsService.Load();
         ServerUrl = settings.ServerUrl;

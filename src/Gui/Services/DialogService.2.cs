@@ -68,3 +68,10 @@ public interface IDialogService
     /// </summary>
     event Action OnDialogsChanged;
 }
+
+/// <summary>
+/// Marks the options a dialog is opened with
+/// </summary>
+public interface IDialogOptions
+{
+}

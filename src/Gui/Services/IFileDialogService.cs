@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using PelreZo.Flux.Gui.GuiModels;
 using PelreZo.Flux.Models;
 using Microsoft.AspNetCore.Components.Web;
 

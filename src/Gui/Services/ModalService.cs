@@ -76,3 +76,75 @@ public interface IModalService
     /// </summary>
     event Action OnModalsChanged;
 }
+
+/// <summary>
+/// Marks the options a modal is opened with
+/// </summary>
+public interface IModalOptions
+{
+}
+
+/// <summary>
+/// Keeps the open modals; ModalRenderer shows them, newest on top
+/// </summary>
+public class ModalService : IModalService
+{
+    private readonly List<ModalWrapper> activeModals = new();
+
+    /// <inheritdoc />
+    public event Action? OnModalsChanged;
+
+    /// <inheritdoc />
+    public async Task<Result<U>> ShowModal<T, U>(IModalOptions options) where T : IModal, new()
+    {
+        try
+        {
+            var result = await Open<T>(options);
+            return (U)result!;
+        }
+        catch (Exception ex)
+        {
+            // A cancelled modal arrives here too, since awaiting a cancelled task throws.
+            return Result<U>.Fail(ex is TaskCanceledException ? "Canceled" : ex.Message);
+        }
+    }
+
+    /// <inheritdoc />
+    public async Task ShowModal<T>(IModalOptions options) where T : IModal, new()
+    {
+        try
+        {
+            await Open<T>(options);
+        }
+        catch (Exception)
+        {
+            // The modal is removed either way
+        }
+    }
+
+    /// <inheritdoc />
+    public async Task<bool> Confirm(string title, string message, bool defaultValue = true)
+    {
+        var result = await ShowModal<ConfirmModal, bool>(new ConfirmModalOptions { Title = title, Message = message, DefaultValue = defaultValue });
+        return !result.IsFailed && result.Value;
+    }
+
+    /// <inheritdoc />
+    public List<ModalWrapper> GetActiveModals() => activeModals.ToList();
+
+    private async Task<object?> Open<T>(IModalOptions options)
+    {
+        var wrapper = new ModalWrapper { Type = typeof(T), Options = options, TaskCompletionSource = new TaskCompletionSource<object?>() };
+        activeModals.Add(wrapper);
+        OnModalsChanged?.Invoke();
+        try
+        {
+            return await wrapper.TaskCompletionSource.Task;
+        }
+        finally
+        {
+            activeModals.Remove(wrapper);
+            OnModalsChanged?.Invoke();
+        }
+    }
+}
