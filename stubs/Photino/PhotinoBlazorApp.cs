@@ -103,7 +103,7 @@ public class PhotinoBlazorApp
             }
             await manager.Serve(await context.WebSockets.AcceptWebSocketAsync(), context.RequestAborted);
         });
-        web.Run(async context =>
+        web.MapFallback("{**path}", async context =>
         {
             var url = new Uri(baseUri, context.Request.Path + context.Request.QueryString).ToString();
             if (!manager.TryGetResponse(url, out var status, out var content, out var headers))
