@@ -27,38 +27,7 @@ public class Program
     {
         var appBuilder = PhotinoBlazorAppBuilder.CreateDefault(args);
         appBuilder.RootComponents.Add<App>("app");
-        appBuilder.Services.AddSingleton<IPhotinoWindowService, PhotinoWindowService>();
-        appBuilder.Services.AddSingleton<ILogger, FileLogger>();
-        appBuilder.Services.AddSingleton<IFileDialogService, PhotinoFileDialogService>();
-        // Resolving through ILogger makes FileLogger and ILogger the same singleton instance.
-        // Registering FileLogger as its own type would create a second logger.
-        appBuilder.Services.AddSingleton<FileLogger>(sp => (FileLogger)sp.GetRequiredService<ILogger>());
-        appBuilder.Services.AddSingleton<SettingsService>();
-        appBuilder.Services.AddSingleton<LocalStorageService>();
-        appBuilder.Services.AddSingleton<SseService>();
-        // This factory is needed for the same reason: the interface and the concrete type must
-        // share one SseService.
-        appBuilder.Services.AddSingleton<IPelreZoSseService>(sp => sp.GetRequiredService<SseService>());
-        appBuilder.Services.AddSingleton<HttpClient>();
-        appBuilder.Services.AddSingleton<PelreZoService>();
-        appBuilder.Services.AddSingleton<IBrowserStateService, BrowserStateService>();
-        appBuilder.Services.AddScoped<IDialogService, DialogService>();
-        appBuilder.Services.AddSingleton<IModalService, ModalService>();
-        appBuilder.Services.AddSingleton<MessageService>();
-        appBuilder.Services.AddSingleton<FluxFileService>();
-        
-        // local processing workers
-        appBuilder.Services.AddSingleton<LocalAudioProcessor>();
-        appBuilder.Services.AddSingleton<LocalImageProcessor>();
-        appBuilder.Services.AddSingleton<LocalVideoProcessor>();
-        
-        // PelreZo worker
-        appBuilder.Services.AddSingleton<PelreZoAudioProcessor>();
-        appBuilder.Services.AddSingleton<PelreZoImageProcessor>();
-        appBuilder.Services.AddSingleton<PelreZoVideoProcessor>();
-
-        appBuilder.Services.AddSingleton<FileDropService>();
-        appBuilder.Services.AddSingleton<PresetService>();
+        AddServices(appBuilder.Services);
         
         var app = appBuilder.Build();
 
@@ -145,5 +114,44 @@ public class Program
         mainWindow.SetSize(desiredWindowWidth, desiredWindowHeight);
         // This call blocks until the main window closes.
         app.Run();
+    }
+
+    /// <summary>
+    /// Registers the program's services
+    /// </summary>
+    public static void AddServices(IServiceCollection services)
+    {
+        services.AddSingleton<IPhotinoWindowService, PhotinoWindowService>();
+        services.AddSingleton<ILogger, FileLogger>();
+        services.AddSingleton<IFileDialogService, PhotinoFileDialogService>();
+        // Resolving through ILogger makes FileLogger and ILogger the same singleton instance.
+        // Registering FileLogger as its own type would create a second logger.
+        services.AddSingleton<FileLogger>(sp => (FileLogger)sp.GetRequiredService<ILogger>());
+        services.AddSingleton<SettingsService>();
+        services.AddSingleton<LocalStorageService>();
+        services.AddSingleton<SseService>();
+        // This factory is needed for the same reason: the interface and the concrete type must
+        // share one SseService.
+        services.AddSingleton<IPelreZoSseService>(sp => sp.GetRequiredService<SseService>());
+        services.AddSingleton<HttpClient>();
+        services.AddSingleton<PelreZoService>();
+        services.AddSingleton<IBrowserStateService, BrowserStateService>();
+        services.AddScoped<IDialogService, DialogService>();
+        services.AddSingleton<IModalService, ModalService>();
+        services.AddSingleton<MessageService>();
+        services.AddSingleton<FluxFileService>();
+        
+        // local processing workers
+        services.AddSingleton<LocalAudioProcessor>();
+        services.AddSingleton<LocalImageProcessor>();
+        services.AddSingleton<LocalVideoProcessor>();
+        
+        // PelreZo worker
+        services.AddSingleton<PelreZoAudioProcessor>();
+        services.AddSingleton<PelreZoImageProcessor>();
+        services.AddSingleton<PelreZoVideoProcessor>();
+
+        services.AddSingleton<FileDropService>();
+        services.AddSingleton<PresetService>();
     }
 }

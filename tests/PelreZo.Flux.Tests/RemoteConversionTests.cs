@@ -1,4 +1,6 @@
 using System.Net;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using ImageMagick;
@@ -211,5 +213,39 @@ public sealed class RemoteConversionTests : IAsyncLifetime
         var service = new PelreZoService(new HttpClient(new ClimbingNameHandler()), new SettingsService(), NewFileService().Logger);
         var (_, name) = await service.GetStreamAsync("/flux/download/" + Guid.NewGuid());
         Assert.Equal(Path.Combine("outside", "evil.png"), name);
+    }
+
+    [Fact]
+    public async Task AuthorizeSavesTheTokenFromTheCallbackAndReconnects()
+    {
+        // The "browser" the program opens follows the sign-in's redirect to the local callback.
+        var bin = NewFolder();
+        var browser = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(browser, "#!/bin/sh\nexec python3 -c 'import sys, urllib.request; urllib.request.urlopen(sys.argv[1]).read()' \"$1\"\n");
+        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        SettingsService.Get().AccessToken = null;
+        try
+        {
+            using var context = new BunitContext();
+            context.JSInterop.Mode = JSRuntimeMode.Loose;
+            PelreZo.Flux.Gui.Program.AddServices(context.Services);
+            var page = context.Render<PelreZo.Flux.Gui.Pages.Settings>();
+
+            page.FindAll("button").Single(b => b.TextContent.Contains("Authorize")).Click();
+
+            page.WaitForAssertion(() => Assert.Contains("Authorized successfully.", page.Markup), TimeSpan.FromSeconds(20));
+            Assert.False(string.IsNullOrEmpty(SettingsService.Get().AccessToken));
+            var stream = context.Services.GetRequiredService<SseService>();
+            _streams.Add(stream);
+            for (var i = 0; i < 100 && !stream.IsConnected; i++)
+                await Task.Delay(50);
+            Assert.True(stream.IsConnected);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 }

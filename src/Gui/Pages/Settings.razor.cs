@@ -162,9 +162,8 @@ public class Settings : ComponentBase, IDisposable
         // Update language option names from translations
         foreach (var lang in AvailableLanguages)
         {
-            // The key is built from the current display name, so after one translation the name
-            // changes and later lookups use the translated text as the key.
-            var key = $"Languages.{lang.Name}";
+            // The key is built from the language's English name, which stays put while Name changes.
+            var key = $"Languages.{new System.Globalization.CultureInfo(lang.Code).EnglishName}";
             if (Translater.HasTranslation(key))
             {
                 lang.Name = Translater.Instant(key);
