@@ -263,7 +263,7 @@ public static class Server
         var args = new List<string> { "-vn", "-c:a", encoder };
         if (formula.BitrateKbps > 0 && extension is not ("flac" or "wav"))
             args.AddRange(["-b:a", formula.BitrateKbps + "k"]);
-        if (formula.SampleRate > 0)
+        if (formula.SampleRate > 1)
             args.AddRange(["-ar", formula.SampleRate.ToString()!]);
         return (extension, args);
     }

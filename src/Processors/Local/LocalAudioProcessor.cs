@@ -174,9 +174,9 @@ public class LocalAudioProcessor : LocalProcessor<AudioFluxFile>
                 args.Add($"{options.BitrateKbps}k");
             }
             
-            // Sample rate - only add if explicitly set (> 0)
+            // Sample rate - only add if explicitly set (> 1); 0 means automatic and 1 the source's rate
             // This allows ffmpeg to preserve the source sample rate when not specified
-            if (options.SampleRate is > 0)
+            if (options.SampleRate is > 1)
             {
                 args.Add("-ar");
                 args.Add(options.SampleRate.ToString());

@@ -231,6 +231,9 @@ public abstract class LocalProcessor<T> where T : FluxFile
         {
             while (_queue.Reader.TryRead(out var file))
             {
+                // A file cancelled while it waited has left the queue.
+                if (file.State != FluxFileState.Queued)
+                    continue;
                 // Checked per item so a cancel stops the loop between files rather than draining
                 // the rest of the queue.
                 if (cancellationToken.IsCancellationRequested)

@@ -404,13 +404,13 @@ public class AudioConversionDialog : ComponentBase, IDialog
         builder.OpenElement(68, "div");
         builder.AddAttribute(69, "class", "modal-footer with-slide-button");
 
-        builder.OpenComponent<SlideButton>(70);
+        builder.OpenComponent<DialogOptions.Inputs.BoolSlider>(70);
         // "PelreZo" labels the remote position and "Labels.Local" the local one; neither goes
         // through Translater here.
-        builder.AddComponentParameter(71, "OffLabel", "PelreZo");
-        builder.AddComponentParameter(72, "OnLabel", "Labels.Local");
-        builder.AddComponentParameter(73, "Checked", UseLocalProcessors);
-        builder.AddComponentParameter(74, "CheckedChanged", EventCallback.Factory.Create<bool>(this, value => UseLocalProcessors = value));
+        builder.AddComponentParameter(71, "FalseLabel", "PelreZo");
+        builder.AddComponentParameter(72, "TrueLabel", "Labels.Local");
+        builder.AddComponentParameter(73, "Value", UseLocalProcessors);
+        builder.AddComponentParameter(74, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => UseLocalProcessors = value));
         builder.CloseComponent();
 
         builder.AddMarkupContent(75, "<div class=\"spacer\"></div>");

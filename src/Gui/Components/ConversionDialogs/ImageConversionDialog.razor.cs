@@ -299,14 +299,14 @@ public class ImageConversionDialog : ComponentBase, IDialog
         // footer
         builder.OpenElement(48, "div");
         builder.AddAttribute(49, "class", "modal-footer with-slide-button");
-        builder.OpenComponent<SlideButton>(50);
+        builder.OpenComponent<DialogOptions.Inputs.BoolSlider>(50);
         // "PelreZo" is the off position, meaning server processing, and the on position means
         // local processing.
-        builder.AddComponentParameter(51, "OffLabel", "PelreZo");
-        builder.AddComponentParameter(52, "OnLabel", "Labels.Local");
-        builder.AddComponentParameter(53, "Checked", UseLocalProcessors);
+        builder.AddComponentParameter(51, "FalseLabel", "PelreZo");
+        builder.AddComponentParameter(52, "TrueLabel", "Labels.Local");
+        builder.AddComponentParameter(53, "Value", UseLocalProcessors);
         // Only the field changes here; the value is persisted when Process runs.
-        builder.AddComponentParameter(54, "CheckedChanged", EventCallback.Factory.Create<bool>(this, value => { UseLocalProcessors = value; }));
+        builder.AddComponentParameter(54, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => { UseLocalProcessors = value; }));
         builder.CloseComponent();
         builder.AddMarkupContent(55, "<div class=\"spacer\"></div>");
 
