@@ -102,6 +102,7 @@ public class VideoProcessOptions : IJsonOnDeserializing, IJsonOnDeserialized
     private void OnSettingChanged()
     {
         if(_isUpdatingFromProfile) return;
+        OnProfileChanged?.Invoke(null);
     }
     
     /// <summary>

@@ -244,6 +244,16 @@ public class PresetService
         return JsonSerializer.Serialize(preset, ExportJsonOptions);
     }
 
+    /// <summary>
+    /// Import a preset from an exported JSON string, as a new custom preset (renamed if the name is taken)
+    /// </summary>
+    public Preset<TData> Import<TData>(MediaType mediaType, string json) where TData : class, new()
+    {
+        var preset = JsonSerializer.Deserialize<Preset<TData>>(json, ExportJsonOptions)
+                     ?? throw new JsonException("The file holds no preset.");
+        return Create(mediaType, preset.Name, preset.Data, preset.Category);
+    }
+
     private void SaveToDisk<TData>(Preset<TData> preset) where TData : class, new()
     {
         var filePath = GetFilePath(mediaType: preset.MediaType, presetName:preset.Name, uid:preset.Uid);

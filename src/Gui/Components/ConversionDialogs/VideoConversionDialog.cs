@@ -263,7 +263,7 @@ public class VideoConversionDialog : ComponentBase, IDialog, IDisposable
 
         // LoadSettings runs right after this and replaces the model whenever LocalStorageKey holds
         // settings or reading it throws.
-        if (LocalStorage.TryGet<VideoProcessOptions>("VideoOptions", out var stored))
+        if (LocalStorage.TryGet<VideoProcessOptions>(LocalStorageKey, out var stored))
         {
             Model = stored;
             
@@ -543,7 +543,7 @@ public class VideoConversionDialog : ComponentBase, IDialog, IDisposable
         builder.AddComponentParameter(24, "Title", "Dialog.VideoConversion.Video.EncodingMethod");
         builder.AddComponentParameter(25, "Icon", "fas fa-filter");
         builder.AddComponentParameter(26, "TranslationPrefix", "Dialog.VideoConversion.Video");
-        builder.AddComponentParameter(27, "Filter",
+        builder.AddComponentParameter(27, "ItemFilter",
             (Func<VideoEncodingMethod, bool>)(e => e != VideoEncodingMethod.Optimized || !UseLocalProcessors));
         builder.AddComponentParameter(28, "Value", Model.Video.EncodingMethod);
         builder.AddComponentParameter(29, "ValueChanged", Bind<VideoEncodingMethod>(value => Model.Video.EncodingMethod = value));
@@ -712,7 +712,7 @@ public class VideoConversionDialog : ComponentBase, IDialog, IDisposable
     {
         builder.OpenComponent<OptionSelect<T>>(sequence);
         builder.AddComponentParameter(sequence + 1, "Title", title);
-        builder.AddComponentParameter(sequence + 2, "Options", options);
+        builder.AddComponentParameter(sequence + 2, "Items", options);
         // The Icon sequence slot is skipped when no icon is given. Gaps in sequence numbers are
         // allowed as long as each position keeps its number.
         if (icon != null)
@@ -742,7 +742,7 @@ public class VideoConversionDialog : ComponentBase, IDialog, IDisposable
         builder.OpenComponent<OptionSlider<int>>(sequence);
         builder.AddComponentParameter(sequence + 1, "Title", title);
         builder.AddComponentParameter(sequence + 2, "Icon", icon);
-        builder.AddComponentParameter(sequence + 3, "Suffix", "");
+        builder.AddComponentParameter(sequence + 3, "Unit", "");
         builder.AddComponentParameter(sequence + 4, "Min", min);
         builder.AddComponentParameter(sequence + 5, "Max", max);
         builder.AddComponentParameter(sequence + 6, "Step", 1d);

@@ -8,3 +8,11 @@ public class SelectOption<T>
     public string Label { get; set; } = string.Empty;
     public T Value { get; set; } = default!;
 }
+
+/// <summary>
+/// A labelled group of choices, shown as an optgroup
+/// </summary>
+public class SelectOptionGroup<T> : SelectOption<T>
+{
+    public List<SelectOption<T>> Items { get; set; } = new();
+}

@@ -28,7 +28,7 @@ public partial class PresetDropdown<TData> : ComponentBase where TData : class, 
     private string _menuStyle = string.Empty;
     private List<Preset<TData>> _allPresets = new();
 
-    private string lblPreset, lblSelectPreset, lblSaveCurrentSettings, lblRename, lblExport, lblDelete;
+    private string lblPreset, lblSelectPreset, lblSaveCurrentSettings, lblRename, lblExport, lblDelete, lblImport;
 
     private IEnumerable<Preset<TData>> _customPresets => _allPresets.Where(p => p.IsCustom);
     private IEnumerable<Preset<TData>> _standardPresets => _allPresets.Where(p => !p.IsCustom);
@@ -50,6 +50,7 @@ public partial class PresetDropdown<TData> : ComponentBase where TData : class, 
         lblRename = Translater.Instant("Button.Rename");
         lblDelete = Translater.Instant("Button.Delete");
         lblExport = Translater.Instant("Button.Export");
+        lblImport = Translater.Instant("Button.Import");
 
         LoadPresets();
     }
@@ -159,6 +160,23 @@ public partial class PresetDropdown<TData> : ComponentBase where TData : class, 
         if (string.IsNullOrWhiteSpace(path)) return;
 
         await File.WriteAllTextAsync(path, json);
+    }
+
+    /// <summary>
+    /// Reads an exported preset file and selects the preset made from it
+    /// </summary>
+    private async Task ImportPreset()
+    {
+        _isOpen = false;
+        var files = await FileDialogService.ShowOpenFileDialogAsync(lblImport, false,
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ("JSON files", new[] { "*.json" }));
+        if (files.Length == 0)
+            return;
+
+        var imported = PresetService.Import<TData>(MediaType, await File.ReadAllTextAsync(files[0]));
+        LoadPresets();
+        await SelectPreset(imported);
+        _isOpen = false;
     }
 
     private async Task ConfirmDelete(Preset<TData> preset)
