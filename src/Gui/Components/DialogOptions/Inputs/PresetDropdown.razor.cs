@@ -74,8 +74,8 @@ public partial class PresetDropdown<TData> : ComponentBase where TData : class, 
         // OnPresetSelected see the new ActivePreset.
         await ActivePresetChanged.InvokeAsync(preset);
         await OnPresetSelected.InvokeAsync(preset);
-        // When called from the open menu, toggling closes it after a choice.
-        await ToggleDropdown();
+        // The menu closes after a choice; saving or importing also selects, with the menu already shut.
+        _isOpen = false;
     }
 
 
@@ -176,7 +176,6 @@ public partial class PresetDropdown<TData> : ComponentBase where TData : class, 
         var imported = PresetService.Import<TData>(MediaType, await File.ReadAllTextAsync(files[0]));
         LoadPresets();
         await SelectPreset(imported);
-        _isOpen = false;
     }
 
     private async Task ConfirmDelete(Preset<TData> preset)
