@@ -110,6 +110,48 @@ public sealed class RemoteConversionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task VideoIsConvertedOnTheServerAsItsOptionsAsk()
+    {
+        var (files, service, stream, logger) = Client();
+        _ = new PelreZoVideoProcessor(files, new SettingsService(), logger, service, stream);
+        await Connected(stream);
+        var source = Path.Combine(NewFolder(), "clip.mkv");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=duration=1:size=160x120", "-f", "lavfi", "-i", "sine=duration=1",
+            "-c:v", "mpeg4", "-c:a", "aac", source);
+        var options = new VideoProcessOptions { Container = "mp4" };
+        options.Video.Codec = "h264";
+        var file = new VideoFluxFile
+        {
+            Uid = Guid.NewGuid(), SourceFilePath = source, TargetDirectory = Path.GetDirectoryName(source)!,
+            State = FluxFileState.Queued, Processor = ProcessorType.PelreZo, ProcessingOptions = options
+        };
+
+        files.AddFile(file);
+        var done = await WaitFor<VideoFluxFile>(files, file.Uid, FluxFileState.Completed, FluxFileState.Failed);
+
+        Assert.True(done.State == FluxFileState.Completed, done.ErrorMessage);
+        Assert.Equal(Path.Combine(file.TargetDirectory, "clip.mp4"), done.OutputFilePath);
+        Assert.Contains("h264,video", Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name,codec_type", "-of", "csv=p=0", done.OutputFilePath!));
+    }
+
+    [Fact]
+    public void VideoFormulaMapsDifferingChoicesByMeaning()
+    {
+        var options = new VideoProcessOptions();
+        options.Video.OptimizeMode = PelreZo.Flux.Models.VideoOptimizeMode.Excellent;
+        options.Subtitle.DefaultTrack = "forced";
+        options.Subtitle.WantedLanguages = ["eng"];
+        options.Audio.Profiles = [new AudioProfile { Codec = "opus", NormalizationMode = "Cinema" }];
+
+        var formula = PelreZo.Wire.Public.VideoFormulaDataConverter.ToServerModel(options);
+
+        Assert.Equal(PelreZo.Common.VideoOptimizeMode.Thorough, formula.Video.Profiles.Single().OptimizeMode);
+        Assert.Equal(SubtitleDefaultTrack.Forced, formula.Subtitle.DefaultTrack);
+        Assert.Equal(["eng"], formula.Subtitle.Languages);
+        Assert.Equal(("opus", AudioNormalizationMode.Cinema), (formula.Audio.Profiles.Single().Codec, formula.Audio.Profiles.Single().NormalizationMode));
+    }
+
+    [Fact]
     public async Task UnknownTokenKeepsTheEventStreamDisconnected()
     {
         SettingsService.Get().AccessToken = "not-issued-by-the-server";
