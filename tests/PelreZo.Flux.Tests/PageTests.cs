@@ -21,18 +21,6 @@ namespace PelreZo.Flux.Tests;
 /// </summary>
 public sealed class PageTests : BunitContext
 {
-    /// <summary>
-    /// The user's picks in the file dialogs
-    /// </summary>
-    private sealed class PickedFiles : IFileDialogService
-    {
-        public string[] Files = [];
-        public string? Folder;
-        public Task<string[]> ShowOpenFileDialogAsync(string title, bool multiSelect, string? startDirectory = null, params (string description, string[] extensions)[] filters) => Task.FromResult(Files);
-        public Task<string?> ShowSaveFileDialogAsync(string title, string defaultName, string? startDirectory = null, params (string description, string[] extensions)[] filters) => Task.FromResult<string?>(null);
-        public Task<string?> ShowFolderSelectDialogAsync(string title, string? startDirectory = null) => Task.FromResult(Folder);
-    }
-
     private readonly PickedFiles _picked = new();
 
     public PageTests()
@@ -73,7 +61,7 @@ public sealed class PageTests : BunitContext
     [Fact]
     public void ImagesAreAddedThroughTheDialog()
     {
-        _picked.Files = [Image("a.jpg"), Image("b.jpg")];
+        _picked.Open = [Image("a.jpg"), Image("b.jpg")];
         _picked.Folder = NewFolder();
         var page = RenderPage<Images>();
 

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using PelreZo.Flux.Gui.Services;
 using PelreZo.Flux.Interfaces;
 using PelreZo.Flux.Models;
 using PelreZo.Flux.Services;
@@ -76,4 +77,17 @@ public static class TestEnvironment
             throw new InvalidOperationException($"{tool} failed: {stderr.Result}");
         return output;
     }
+}
+
+/// <summary>
+/// The user's picks in the file dialogs
+/// </summary>
+public sealed class PickedFiles : IFileDialogService
+{
+    public string[] Open = [];
+    public string? Save;
+    public string? Folder;
+    public Task<string[]> ShowOpenFileDialogAsync(string title, bool multiSelect, string? startDirectory = null, params (string description, string[] extensions)[] filters) => Task.FromResult(Open);
+    public Task<string?> ShowSaveFileDialogAsync(string title, string defaultName, string? startDirectory = null, params (string description, string[] extensions)[] filters) => Task.FromResult(Save);
+    public Task<string?> ShowFolderSelectDialogAsync(string title, string? startDirectory = null) => Task.FromResult(Folder);
 }

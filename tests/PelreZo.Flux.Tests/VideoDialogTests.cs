@@ -20,18 +20,6 @@ namespace PelreZo.Flux.Tests;
 /// </summary>
 public sealed class VideoDialogTests : BunitContext
 {
-    /// <summary>
-    /// The user's picks in the file dialogs
-    /// </summary>
-    private sealed class PickedFiles : IFileDialogService
-    {
-        public string[] Open = [];
-        public string? Save;
-        public Task<string[]> ShowOpenFileDialogAsync(string title, bool multiSelect, string? startDirectory = null, params (string description, string[] extensions)[] filters) => Task.FromResult(Open);
-        public Task<string?> ShowSaveFileDialogAsync(string title, string defaultName, string? startDirectory = null, params (string description, string[] extensions)[] filters) => Task.FromResult(Save);
-        public Task<string?> ShowFolderSelectDialogAsync(string title, string? startDirectory = null) => Task.FromResult<string?>(null);
-    }
-
     private readonly PickedFiles _picked = new();
 
     public VideoDialogTests()

@@ -16,15 +16,21 @@ public class DialogRenderer : ComponentBase, IDisposable
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         foreach (var wrapper in DialogService.GetActiveDialogs())
-        {
-            builder.OpenComponent(0, wrapper.Type);
-            builder.SetKey(wrapper);
-            builder.AddComponentParameter(1, "TaskCompletionSource", wrapper.TaskCompletionSource);
-            builder.AddComponentParameter(2, "Options", wrapper.Options);
-            builder.AddComponentParameter(3, "Wrapper", wrapper);
-            builder.AddComponentReferenceCapture(4, instance => wrapper.Instance = instance);
-            builder.CloseComponent();
-        }
+            Open(builder, wrapper, wrapper.Type, wrapper.TaskCompletionSource, wrapper.Options, instance => wrapper.Instance = instance);
+    }
+
+    /// <summary>
+    /// Renders one open dialog or modal with the parameters every IDialog and IModal takes
+    /// </summary>
+    internal static void Open(RenderTreeBuilder builder, object wrapper, Type type, object completion, object options, Action<object> capture)
+    {
+        builder.OpenComponent(0, type);
+        builder.SetKey(wrapper);
+        builder.AddComponentParameter(1, "TaskCompletionSource", completion);
+        builder.AddComponentParameter(2, "Options", options);
+        builder.AddComponentParameter(3, "Wrapper", wrapper);
+        builder.AddComponentReferenceCapture(4, capture);
+        builder.CloseComponent();
     }
 
     public void Dispose() => DialogService.OnDialogsChanged -= Refresh;
@@ -44,15 +50,7 @@ public class ModalRenderer : ComponentBase, IDisposable
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         foreach (var wrapper in ModalService.GetActiveModals())
-        {
-            builder.OpenComponent(0, wrapper.Type);
-            builder.SetKey(wrapper);
-            builder.AddComponentParameter(1, "TaskCompletionSource", wrapper.TaskCompletionSource);
-            builder.AddComponentParameter(2, "Options", wrapper.Options);
-            builder.AddComponentParameter(3, "Wrapper", wrapper);
-            builder.AddComponentReferenceCapture(4, instance => wrapper.Instance = instance);
-            builder.CloseComponent();
-        }
+            DialogRenderer.Open(builder, wrapper, wrapper.Type, wrapper.TaskCompletionSource, wrapper.Options, instance => wrapper.Instance = instance);
     }
 
     public void Dispose() => ModalService.OnModalsChanged -= Refresh;

@@ -35,6 +35,8 @@ public class SseService : IPelreZoSseService
     {
         _settingsService = settingsService;
         _logger = logger;
+        // A new address or token takes effect at once.
+        _settingsService.OnSettingsChanged += () => _ = Reconnect();
     }
 
     public void Start()
@@ -51,7 +53,6 @@ public class SseService : IPelreZoSseService
         _cts?.Cancel();
         if (_loop != null)
             await _loop;
-        _loop = null;
     }
 
     public async Task Reconnect()
