@@ -40,7 +40,7 @@ public class OptionImageResize : ComponentBase
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "dialog-option-group image-resize");
         builder.OpenRegion(2);
-        OptionHeader.Render(builder, "fas fa-expand", "Resize");
+        OptionHeader.Render(builder, "fas fa-expand", "Labels.Resize");
         builder.CloseRegion();
         builder.OpenElement(3, "div");
         builder.AddAttribute(4, "class", "dialog-option-buttons");
@@ -50,7 +50,7 @@ public class OptionImageResize : ComponentBase
             builder.AddAttribute(6, "type", "button");
             builder.AddAttribute(7, "class", "dialog-option-button " + (mode == Mode ? "active" : ""));
             builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SetMode(mode)));
-            builder.AddContent(9, mode.ToString());
+            builder.AddContent(9, Translater.Instant($"Enums.ResizeMode.{mode}"));
             builder.CloseElement();
         }
         builder.CloseElement();
