@@ -16,19 +16,12 @@ namespace PelreZo.Flux.Tests;
 /// <summary>
 /// The shell, pages and GUI services, with the services Program registers
 /// </summary>
-public sealed class GuiTests : BunitContext
+public sealed class GuiTests : ProgramContext
 {
-    public GuiTests()
-    {
-        File.Delete(Path.Combine(DirectoryHelper.DataDirectory, "files.json"));
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        PelreZo.Flux.Gui.Program.AddServices(Services);
-        Translater.Init(EmbeddedResourceReader.GetLanguage("en"));
-    }
+    public GuiTests() => Translater.Init(EmbeddedResourceReader.GetLanguage("en"));
 
     protected override void Dispose(bool disposing)
     {
-        DisposeComponentsAsync().GetAwaiter().GetResult();
         base.Dispose(disposing);
         Translater.Init(EmbeddedResourceReader.GetLanguage("en"));
     }

@@ -19,34 +19,10 @@ namespace PelreZo.Flux.Tests;
 /// <summary>
 /// The Images and Audio pages with their dialogs, and the option components those dialogs use
 /// </summary>
-public sealed class PageTests : BunitContext
+public sealed class PageTests : ProgramContext
 {
-    private readonly PickedFiles _picked = new();
-
-    public PageTests()
-    {
-        File.Delete(Path.Combine(DirectoryHelper.DataDirectory, "files.json"));
-        File.Delete(Path.Combine(DirectoryHelper.DataDirectory, "local-storage.dat"));
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        PelreZo.Flux.Gui.Program.AddServices(Services);
-        Services.AddSingleton<IFileDialogService>(_picked);
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-        DisposeComponentsAsync().GetAwaiter().GetResult();
-        base.Dispose(disposing);
-    }
-
-    private IRenderedComponent<ContainerFragment> RenderPage<TPage>() where TPage : IComponent => Render(builder =>
-    {
-        builder.OpenComponent<TPage>(0);
-        builder.CloseComponent();
-        builder.OpenComponent<DialogRenderer>(1);
-        builder.CloseComponent();
-        builder.OpenComponent<ModalRenderer>(2);
-        builder.CloseComponent();
-    });
+    private IRenderedComponent<ContainerFragment> RenderPage<TPage>() where TPage : IComponent
+        => RenderWithModals(builder => { builder.OpenComponent<TPage>(0); builder.CloseComponent(); });
 
     private static string Image(string name)
     {
@@ -61,8 +37,8 @@ public sealed class PageTests : BunitContext
     [Fact]
     public void ImagesAreAddedThroughTheDialog()
     {
-        _picked.Open = [Image("a.jpg"), Image("b.jpg")];
-        _picked.Folder = NewFolder();
+        Picked.Open = [Image("a.jpg"), Image("b.jpg")];
+        Picked.Folder = NewFolder();
         var page = RenderPage<Images>();
 
         page.Find(".section-toolbar .btn-primary").Click();
@@ -77,7 +53,7 @@ public sealed class PageTests : BunitContext
         page.WaitForAssertion(() => Assert.Equal(2, Files.GetAll<ImageFluxFile>().Count));
         Assert.All(Files.GetAll<ImageFluxFile>(), file =>
         {
-            Assert.Equal((ProcessorType.Local, _picked.Folder), (file.Processor, file.TargetDirectory));
+            Assert.Equal((ProcessorType.Local, Picked.Folder), (file.Processor, file.TargetDirectory));
             Assert.Equal(("PNG", ResizeMode.Cover, 64, 32), (file.ProcessingOptions!.Format, file.ProcessingOptions.ResizeMode, file.ProcessingOptions.ResizeWidth, file.ProcessingOptions.ResizeHeight));
         });
         // The local processor converts them.
@@ -182,7 +158,7 @@ public sealed class PageTests : BunitContext
     [Fact]
     public void OptionPathPicksAndClearsTheFolder()
     {
-        _picked.Folder = "/srv/out";
+        Picked.Folder = "/srv/out";
         var folder = "unset";
         var path = Render<OptionPath>(p => p.Add(c => c.ValueChanged, value => folder = value));
         path.Find(".btn-select-folder").Click();

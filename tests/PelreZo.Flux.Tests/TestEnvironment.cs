@@ -1,4 +1,9 @@
 using System.Diagnostics;
+using Bunit;
+using Bunit.Rendering;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using PelreZo.Flux.Gui.Components;
 using System.Runtime.CompilerServices;
 using PelreZo.Flux.Gui.Services;
 using PelreZo.Flux.Interfaces;
@@ -90,4 +95,40 @@ public sealed class PickedFiles : IFileDialogService
     public Task<string[]> ShowOpenFileDialogAsync(string title, bool multiSelect, string? startDirectory = null, params (string description, string[] extensions)[] filters) => Task.FromResult(Open);
     public Task<string?> ShowSaveFileDialogAsync(string title, string defaultName, string? startDirectory = null, params (string description, string[] extensions)[] filters) => Task.FromResult(Save);
     public Task<string?> ShowFolderSelectDialogAsync(string title, string? startDirectory = null) => Task.FromResult(Folder);
+}
+
+/// <summary>
+/// A component test context with the services Program registers, an empty queue and stored
+/// dialog choices, and the file dialogs answering with Picked
+/// </summary>
+public abstract class ProgramContext : BunitContext
+{
+    protected readonly PickedFiles Picked = new();
+
+    protected ProgramContext()
+    {
+        File.Delete(Path.Combine(Helpers.DirectoryHelper.DataDirectory, "files.json"));
+        File.Delete(Path.Combine(Helpers.DirectoryHelper.DataDirectory, "local-storage.dat"));
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        PelreZo.Flux.Gui.Program.AddServices(Services);
+        Services.AddSingleton<IFileDialogService>(Picked);
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        DisposeComponentsAsync().GetAwaiter().GetResult();
+        base.Dispose(disposing);
+    }
+
+    /// <summary>
+    /// Renders the content with the dialog and modal renderers beside it, as MainLayout does
+    /// </summary>
+    protected IRenderedComponent<ContainerFragment> RenderWithModals(RenderFragment content) => Render(builder =>
+    {
+        builder.AddContent(0, content);
+        builder.OpenComponent<DialogRenderer>(1);
+        builder.CloseComponent();
+        builder.OpenComponent<ModalRenderer>(2);
+        builder.CloseComponent();
+    });
 }

@@ -18,35 +18,13 @@ namespace PelreZo.Flux.Tests;
 /// <summary>
 /// The video page's dialog with its presets, audio profiles and language lists
 /// </summary>
-public sealed class VideoDialogTests : BunitContext
+public sealed class VideoDialogTests : ProgramContext
 {
-    private readonly PickedFiles _picked = new();
-
     public VideoDialogTests()
     {
-        File.Delete(Path.Combine(DirectoryHelper.DataDirectory, "files.json"));
-        File.Delete(Path.Combine(DirectoryHelper.DataDirectory, "local-storage.dat"));
         foreach (var preset in Directory.CreateDirectory(Path.Combine(DirectoryHelper.DataDirectory, "presets", "video")).GetFiles())
             preset.Delete();
-        JSInterop.Mode = JSRuntimeMode.Loose;
-        PelreZo.Flux.Gui.Program.AddServices(Services);
-        Services.AddSingleton<IFileDialogService>(_picked);
     }
-
-    protected override void Dispose(bool disposing)
-    {
-        DisposeComponentsAsync().GetAwaiter().GetResult();
-        base.Dispose(disposing);
-    }
-
-    private IRenderedComponent<ContainerFragment> RenderWithModals(RenderFragment content) => Render(builder =>
-    {
-        builder.AddContent(0, content);
-        builder.OpenComponent<DialogRenderer>(1);
-        builder.CloseComponent();
-        builder.OpenComponent<ModalRenderer>(2);
-        builder.CloseComponent();
-    });
 
     private static void Choose(IRenderedComponent<ContainerFragment> page, string title, string label)
     {
@@ -57,7 +35,7 @@ public sealed class VideoDialogTests : BunitContext
 
     private IRenderedComponent<ContainerFragment> OpenVideoDialog()
     {
-        _picked.Open = [Path.Combine(NewFolder(), "film.mkv")];
+        Picked.Open = [Path.Combine(NewFolder(), "film.mkv")];
         var page = RenderWithModals(b => { b.OpenComponent<Video>(0); b.CloseComponent(); });
         page.Find(".section-toolbar .btn-primary").Click();
         page.WaitForElement(".video-conversion-dialog");
@@ -156,12 +134,12 @@ public sealed class VideoDialogTests : BunitContext
         page.Find(".modal-content .btn-primary").Click();
         page.WaitForAssertion(() => Assert.Equal("Web Tiny", Custom.Single().Name));
 
-        _picked.Save = Path.Combine(NewFolder(), "exported.json");
+        Picked.Save = Path.Combine(NewFolder(), "exported.json");
         OpenMenu(page);
         page.Find(".preset-item button[title=Export]").Click();
-        page.WaitForAssertion(() => Assert.Contains("\"Container\": \"webm\"", File.ReadAllText(_picked.Save)));
+        page.WaitForAssertion(() => Assert.Contains("\"Container\": \"webm\"", File.ReadAllText(Picked.Save)));
 
-        _picked.Open = [_picked.Save];
+        Picked.Open = [Picked.Save];
         OpenMenu(page);
         page.Find(".import-action").Click();
         page.WaitForAssertion(() => Assert.Equal(["Web Tiny", "Web Tiny (1)"], Custom.Select(p => p.Name).Order()));
