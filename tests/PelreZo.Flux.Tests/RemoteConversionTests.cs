@@ -105,7 +105,9 @@ public sealed class RemoteConversionTests : IAsyncLifetime
         using var output = new MagickImage(done.OutputFilePath!);
         Assert.Equal((MagickFormat.Png, 100u, 50u), (output.Format, output.Width, output.Height));
         Assert.Equal(new FileInfo(done.OutputFilePath!).Length, done.FinalSize);
-        await Task.Delay(200);
+        // The delete follows the completion.
+        for (var i = 0; i < 100 && (await service.GetServerFiles("image")).Count > 0; i++)
+            await Task.Delay(50);
         Assert.Empty(await service.GetServerFiles("image")); // deleted on the server after the download
     }
 

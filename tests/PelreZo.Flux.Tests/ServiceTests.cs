@@ -36,7 +36,9 @@ public class ServiceTests
 
         reloaded.ClearFinished<ImageFluxFile>();
         Assert.Empty(new FluxFileService(logger).GetAll<ImageFluxFile>());
-        await Task.Delay(200);
+        // The events are raised on the thread pool, so they may come a little later.
+        for (var i = 0; i < 100 && changed.Count < 3; i++)
+            await Task.Delay(50);
         lock (changed)
             Assert.Equal(3, changed.Count);
     }

@@ -65,7 +65,9 @@ public class VideoConversionTests
         var streams = Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_type,codec_name:stream_tags=language",
             "-of", "csv=p=0", done.OutputFilePath!).Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(["h264,video,und", "aac,audio,fre", "mov_text,subtitle,eng"], streams);
-        await Task.Delay(200);
+        // The change events are raised on the thread pool, so the last may come a little later.
+        for (var i = 0; i < 100 && !progress.Contains(100); i++)
+            await Task.Delay(50);
         lock (progress)
             Assert.Equal(100, progress.Max());
     }
