@@ -36,6 +36,10 @@ public sealed class GuiTests : ProgramContext
         Assert.Equal(["/images", "/audio", "/video", "/logs", "/settings"], links);
         Assert.Equal("localhost:19200", shell.Find(".connection-address").TextContent.Trim());
         Assert.Contains("page body", shell.Markup);
+
+        shell.InvokeAsync(() => Translater.Init(EmbeddedResourceReader.GetLanguage("de")));
+        shell.WaitForAssertion(() => Assert.Equal(["Bilder", "Einstellungen"],
+            shell.FindAll("a.rail-nav-item").Where((_, i) => i is 0 or 4).Select(a => a.GetAttribute("title"))));
     }
 
     [Fact]

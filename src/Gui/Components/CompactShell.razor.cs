@@ -219,8 +219,8 @@ public class CompactShell : ComponentBase, IDisposable
             builder.OpenElement(19, "a");
             builder.AddAttribute(20, "href", item.Link);
             builder.AddAttribute(21, "class", "rail-nav-item " + (isActive ? "active" : ""));
-            // The tooltip shows the raw label, not the entry from _translations.
-            builder.AddAttribute(22, "title", item.Label);
+            // The tooltip shows the label's entry from _translations.
+            builder.AddAttribute(22, "title", _translations.GetValueOrDefault(item.Label, item.Label));
             builder.AddAttribute(23, ScopeAttribute);
             builder.OpenElement(24, "span");
             builder.AddAttribute(25, "class", "rail-nav-icon");
@@ -247,7 +247,7 @@ public class CompactShell : ComponentBase, IDisposable
                 builder.OpenElement(33, "a");
                 builder.AddAttribute(34, "href", item.Link);
                 builder.AddAttribute(35, "class", "rail-nav-item " + (isActive ? "active" : ""));
-                builder.AddAttribute(36, "title", item.Label);
+                builder.AddAttribute(36, "title", _translations.GetValueOrDefault(item.Label, item.Label));
                 builder.AddAttribute(37, ScopeAttribute);
                 builder.OpenElement(38, "span");
                 builder.AddAttribute(39, "class", "rail-nav-icon");
