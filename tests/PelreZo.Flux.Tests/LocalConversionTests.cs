@@ -112,6 +112,22 @@ public class LocalConversionTests
     }
 
     [Fact]
+    public async Task OpusIsWrittenToAnOpusFile()
+    {
+        var (files, logger) = NewFileService();
+        var processor = new LocalAudioProcessor(files, logger);
+        var file = QueueAudio(MakeTaggedWav(), null);
+        file.ProcessingOptions!.Codec = "opus";
+
+        files.AddFile(file);
+        var done = await WaitFor<AudioFluxFile>(files, file.Uid, FluxFileState.Completed, FluxFileState.Failed);
+        processor.Dispose();
+
+        Assert.Equal(Path.Combine(file.TargetDirectory, "take 1.opus"), done.OutputFilePath);
+        Assert.Contains("codec_name=opus", Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name", "-of", "default=nw=1", done.OutputFilePath!));
+    }
+
+    [Fact]
     public async Task AudioRenameWithAMissingTagKeepsTheSourceName()
     {
         var (files, logger) = NewFileService();

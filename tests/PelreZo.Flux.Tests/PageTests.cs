@@ -108,6 +108,25 @@ public sealed class PageTests : ProgramContext
     }
 
     [Fact]
+    public void CancellingAServerJobWhileTheServerIsDownIsLoggedAndThePageKeepsWorking()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        SettingsService.Get().ServerUrl = $"http://127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        var page = RenderPage<Images>();
+        Files.AddFile(new ImageFluxFile { Uid = Guid.NewGuid(), SourceFilePath = "/nowhere/x.png", TargetDirectory = "/nowhere", State = FluxFileState.Processing, Processor = ProcessorType.PelreZo });
+
+        page.WaitForAssertion(() => page.Find(".btn-abort").Click());
+
+        page.WaitForAssertion(() => Assert.Contains(Services.GetRequiredService<PelreZo.Flux.Interfaces.ILogger>().GetTail(),
+            line => line.Message.StartsWith("Failed to cancel the file on the server")), TimeSpan.FromSeconds(10));
+        Picked.Open = [];
+        page.Find(".section-toolbar .btn-primary").Click();
+        Assert.Single(page.FindAll(".job-card"));
+    }
+
+    [Fact]
     public void AFinishedFilesLogOpensFromItsMenu()
     {
         var page = RenderPage<Images>();

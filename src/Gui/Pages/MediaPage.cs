@@ -92,10 +92,20 @@ public abstract class MediaPage<T> : ComponentBase, IDisposable where T : FluxFi
                 else
                     FileService.SetFailed(file, "Processing operation was canceled.");
             }
-            else if (file.State is FluxFileState.Processing or FluxFileState.Downloading)
-                await RemoteProcessor.AbortFile(file.Uid);
             else
-                await RemoteProcessor.RemoveFromQueue(MediaType, file.Uid);
+            {
+                try
+                {
+                    if (file.State is FluxFileState.Processing or FluxFileState.Downloading)
+                        await RemoteProcessor.AbortFile(file.Uid);
+                    else
+                        await RemoteProcessor.RemoveFromQueue(MediaType, file.Uid);
+                }
+                catch (Exception ex)
+                {
+                    Logger.WLog("Failed to cancel the file on the server: " + ex.Message);
+                }
+            }
         }
     }
 

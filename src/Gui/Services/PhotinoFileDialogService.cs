@@ -20,10 +20,11 @@ public class PhotinoFileDialogService : IFileDialogService
             : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
     /// <inheritdoc />
-    public Task<string[]> ShowOpenFileDialogAsync(string title, bool multiSelect, string? startDirectory = null, params (string description, string[] extensions)[] filters)
-        => OperatingSystem.IsLinux()
-            ? NativeGtkFileDialog.ShowOpenFileDialogAsync(title, multiSelect, StartIn(startDirectory), filters)
-            : _window!.ShowOpenFileAsync(title, StartIn(startDirectory), multiSelect, filters);
+    public async Task<string[]> ShowOpenFileDialogAsync(string title, bool multiSelect, string? startDirectory = null, params (string description, string[] extensions)[] filters)
+        // GTK answers a cancel with null; the interface promises an empty array.
+        => (OperatingSystem.IsLinux()
+            ? await NativeGtkFileDialog.ShowOpenFileDialogAsync(title, multiSelect, StartIn(startDirectory), filters)
+            : await _window!.ShowOpenFileAsync(title, StartIn(startDirectory), multiSelect, filters)) ?? [];
 
     /// <inheritdoc />
     public async Task<string?> ShowSaveFileDialogAsync(string title, string defaultName, string? startDirectory = null, params (string description, string[] extensions)[] filters)

@@ -73,8 +73,7 @@ public class LocalAudioProcessor : LocalProcessor<AudioFluxFile>
     {
         // Map codec names to file extensions
         var codec = file.ProcessingOptions?.Codec?.ToLowerInvariant();
-        // Unknown codecs such as "opus" fall back to the source extension, so "opus" on an .mp3
-        // source writes Opus data into a .mp3 name. These mappings are separate from
+        // Unknown codecs fall back to the source extension. These mappings are separate from
         // NormalizeAudioCodec and must be kept in step with it by hand.
         return codec switch
         {
@@ -82,6 +81,7 @@ public class LocalAudioProcessor : LocalProcessor<AudioFluxFile>
             "aac" => "m4a",
             "flac" => "flac",
             "libvorbis" or "vorbis" => "ogg",
+            "libopus" or "opus" => "opus",
             "wav" or "pcm_s16le" => "wav",
             _ => Path.GetExtension(file.SourceFilePath).TrimStart('.') // Fallback to source extension
         };
