@@ -73,6 +73,37 @@ public class VideoConversionTests
     }
 
     [Fact]
+    public async Task Mp4SubtitlesGoIntoMkvAsSubRipTitledAndDefaultByLanguage()
+    {
+        var dir = NewFolder();
+        var srt = Path.Combine(dir, "subs.srt");
+        File.WriteAllText(srt, "1\n00:00:00,000 --> 00:00:01,000\nHello\n");
+        var clip = Path.Combine(dir, "clip.mp4");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=duration=1:size=160x120:rate=25", "-i", srt, "-i", srt,
+            "-map", "0", "-map", "1", "-map", "2", "-metadata:s:s:0", "language=eng", "-metadata:s:s:1", "language=ger",
+            "-c:v", "mpeg4", "-c:s", "mov_text", clip);
+        var options = new VideoProcessOptions { Container = "mkv" };
+        options.Video.Codec = "h264";
+        options.Video.Preset = "ultrafast";
+        options.Subtitle.TitleSetFormat = true;
+        options.Subtitle.TitleFormat = "{lang-iso1}";
+        options.Subtitle.DefaultTrack = "1";
+        options.Subtitle.DefaultTrackLanguage = "ger";
+        var (files, logger) = NewFileService();
+        var processor = new LocalVideoProcessor(files, logger);
+        var file = QueueVideo(clip, options);
+
+        files.AddFile(file);
+        var done = await WaitFor<VideoFluxFile>(files, file.Uid, FluxFileState.Completed, FluxFileState.Failed);
+        processor.Dispose();
+
+        Assert.True(done.State == FluxFileState.Completed, done.ErrorMessage);
+        var subtitles = Run("ffprobe", "-v", "error", "-select_streams", "s", "-show_entries", "stream=codec_name:stream_tags=title:stream_disposition=default",
+            "-of", "csv=p=0", done.OutputFilePath!).Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(["subrip,0,en", "subrip,1,de"], subtitles);
+    }
+
+    [Fact]
     public async Task UnreadableInputFailsWithTheAnalyzedMessage()
     {
         var (files, logger) = NewFileService();

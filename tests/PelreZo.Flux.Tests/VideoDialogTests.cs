@@ -59,6 +59,8 @@ public sealed class VideoDialogTests : ProgramContext
 
         page.FindAll(".tab-button").Single(b => b.TextContent == "Subtitles").Click();
         page.InvokeAsync(() => page.FindComponent<TagInput<string>>().Instance.OnTagsChanged(["eng"]));
+        Choose(page, "Set Default Track", "First");
+        page.Find(".dialog-text").Change("ger");
         page.Find(".video-conversion-dialog .modal-footer .btn-primary").Click();
 
         var files = Services.GetRequiredService<FluxFileService>();
@@ -69,6 +71,7 @@ public sealed class VideoDialogTests : ProgramContext
         Assert.Equal(["ger"], profile.Languages);
         Assert.Equal(2.0, profile.ChannelLayout);
         Assert.Equal(["eng"], options.Subtitle.WantedLanguages);
+        Assert.Equal(("1", "ger"), (options.Subtitle.DefaultTrack, options.Subtitle.DefaultTrackLanguage));
     }
 
     [Fact]
@@ -82,6 +85,19 @@ public sealed class VideoDialogTests : ProgramContext
         page.Find(".section-toolbar .btn-primary").Click();
         page.WaitForElement(".video-conversion-dialog");
         Assert.Equal("WebM", page.Find(".video-conversion-dialog .settings-group select option[selected]").TextContent);
+    }
+
+    [Fact]
+    public void PickingAPresetSetsTheSelectsValues()
+    {
+        var page = OpenVideoDialog();
+        Choose(page, "Container", "WebM");
+
+        page.Find(".presets-trigger").Click();
+        page.FindAll(".preset-item").Single(i => i.TextContent.Contains("Discord")).Click();
+
+        var container = page.FindAll(".dialog-option-group").First(g => g.QuerySelector(".dialog-option-title")?.TextContent.Trim() == "Container").QuerySelector("select")!;
+        page.WaitForAssertion(() => Assert.Equal("MP4", container.QuerySelectorAll("option")[int.Parse(container.GetAttribute("value")!)].TextContent));
     }
 
     private (IRenderedComponent<ContainerFragment> Page, VideoProcessOptions Form, List<Preset<VideoProcessOptions>?> Picked) Presets()

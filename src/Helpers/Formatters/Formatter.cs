@@ -66,13 +66,29 @@ public class BitrateFormatter : Formatter
 /// </summary>
 public class Iso6392Formatter : Formatter
 {
-    public override string Format(string value, string format)
+    public override string Format(string value, string format) => FindLanguage(value)?.ThreeLetterISOLanguageName ?? value;
+
+    /// <summary>
+    /// The neutral culture of a language code (ISO 639-1, ISO 639-2 including bibliographic codes
+    /// such as "ger") or English name, or null when none matches
+    /// </summary>
+    public static CultureInfo? FindLanguage(string value)
     {
-        var culture = CultureInfo.GetCultures(CultureTypes.NeutralCultures).FirstOrDefault(c =>
-            c.Name.Length > 0 &&
-            (c.TwoLetterISOLanguageName.Equals(value, StringComparison.OrdinalIgnoreCase) ||
-             c.ThreeLetterISOLanguageName.Equals(value, StringComparison.OrdinalIgnoreCase) ||
-             c.EnglishName.Equals(value, StringComparison.OrdinalIgnoreCase)));
-        return culture?.ThreeLetterISOLanguageName ?? value;
+        var cultures = CultureInfo.GetCultures(CultureTypes.NeutralCultures).Where(c => c.Name.Length > 0).ToList();
+        bool Named(CultureInfo c, string name) =>
+            c.TwoLetterISOLanguageName.Equals(name, StringComparison.OrdinalIgnoreCase) ||
+            c.ThreeLetterISOLanguageName.Equals(name, StringComparison.OrdinalIgnoreCase) ||
+            c.EnglishName.Equals(name, StringComparison.OrdinalIgnoreCase);
+        if (string.IsNullOrWhiteSpace(value))
+            return null;
+        try
+        {
+            // ICU knows bibliographic codes only by their English name ("ger" is "German").
+            return cultures.FirstOrDefault(c => Named(c, value)) ?? cultures.FirstOrDefault(c => Named(c, CultureInfo.GetCultureInfo(value).EnglishName));
+        }
+        catch (CultureNotFoundException)
+        {
+            return null;
+        }
     }
 }

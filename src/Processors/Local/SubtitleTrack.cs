@@ -38,11 +38,13 @@ public class SubtitleTrack : Track
     {
         var codec = _trackMetadata.GetValueOrDefault("Codec")?.ToString() ?? string.Empty;
         var isImage = ImageCodecs.Contains(codec, StringComparer.OrdinalIgnoreCase);
-        // MP4 and MOV hold only mov_text and WebM only WebVTT; other containers keep the source format.
+        // MP4 and MOV hold only mov_text and WebM only WebVTT; other containers keep the source
+        // format, but mov_text, which only MP4 and MOV hold, becomes SubRip.
         var target = _container switch
         {
             "mp4" or "mov" or "m4v" => "mov_text",
             "webm" => "webvtt",
+            _ when codec.Equals("mov_text", StringComparison.OrdinalIgnoreCase) => "srt",
             _ => "copy"
         };
         if (isImage && target != "copy")

@@ -30,13 +30,15 @@ public class OptionSelect<T> : ComponentBase
         builder.CloseRegion();
         builder.OpenElement(3, "select");
         builder.AddAttribute(4, "class", "form-control");
-        builder.AddAttribute(5, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, Select));
+        // The select's own value, as a browser ignores an option's selected attribute once the user has chosen.
+        builder.AddAttribute(5, "value", Items.FindIndex(item => EqualityComparer<T>.Default.Equals(item.Value, Value)).ToString());
+        builder.AddAttribute(6, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, Select));
         for (var i = 0; i < Items.Count; i++)
         {
-            builder.OpenElement(6, "option");
-            builder.AddAttribute(7, "value", i.ToString());
-            builder.AddAttribute(8, "selected", EqualityComparer<T>.Default.Equals(Items[i].Value, Value));
-            builder.AddContent(9, Translater.TranslateIfNeeded(Items[i].Label));
+            builder.OpenElement(7, "option");
+            builder.AddAttribute(8, "value", i.ToString());
+            builder.AddAttribute(9, "selected", EqualityComparer<T>.Default.Equals(Items[i].Value, Value));
+            builder.AddContent(10, Translater.TranslateIfNeeded(Items[i].Label));
             builder.CloseElement();
         }
         builder.CloseElement();

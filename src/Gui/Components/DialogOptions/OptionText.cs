@@ -61,6 +61,13 @@ public class OptionText : ComponentBase
         lblTitle = Translater.TranslateIfNeeded(Title ?? "Labels.Select");
     }
 
+    private async Task Change(ChangeEventArgs e)
+    {
+        Value = e.Value?.ToString() ?? string.Empty;
+        await ValueChanged.InvokeAsync(Value);
+        await OnValueChanged.InvokeAsync(Value);
+    }
+
     /// <summary>
     /// Renders the option group with its header, description and text input
     /// </summary>
@@ -104,6 +111,7 @@ public class OptionText : ComponentBase
         // Blazor renders a boolean attribute only when it is true, so false leaves the input
         // enabled rather than writing disabled="False".
         builder.AddAttribute(18, "disabled", Disabled);
+        builder.AddAttribute(19, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, Change));
         builder.CloseElement();
         builder.CloseElement();
 
