@@ -74,13 +74,13 @@ public class Iso6392Formatter : Formatter
     /// </summary>
     public static CultureInfo? FindLanguage(string value)
     {
+        if (string.IsNullOrWhiteSpace(value))
+            return null;
         var cultures = CultureInfo.GetCultures(CultureTypes.NeutralCultures).Where(c => c.Name.Length > 0).ToList();
         bool Named(CultureInfo c, string name) =>
             c.TwoLetterISOLanguageName.Equals(name, StringComparison.OrdinalIgnoreCase) ||
             c.ThreeLetterISOLanguageName.Equals(name, StringComparison.OrdinalIgnoreCase) ||
             c.EnglishName.Equals(name, StringComparison.OrdinalIgnoreCase);
-        if (string.IsNullOrWhiteSpace(value))
-            return null;
         try
         {
             // ICU knows bibliographic codes only by their English name ("ger" is "German").
