@@ -56,6 +56,7 @@ public class FluxFileService
                 // later Add calls.
                 loaded.Audio ??= new ();
                 loaded.Images ??= new ();
+                loaded.Videos ??= new ();
                 _logger.ILog($"Loaded File Store: {loaded.Audio.Count} audio files, {loaded.Images.Count} image files, {loaded.Videos.Count} video files");
                 _data = loaded;
             }
@@ -244,13 +245,22 @@ public class FluxFileService
     /// </summary>
     public IReadOnlyList<T> GetAll<T>() where T : FluxFile
     {
-        if (typeof(T) == typeof(AudioFluxFile))
-            return (IReadOnlyList<T>)(object)_data.Audio;
-        if (typeof(T) == typeof(ImageFluxFile))
-            return (IReadOnlyList<T>)(object)_data.Images;
-        if (typeof(T) == typeof(VideoFluxFile))
-            return (IReadOnlyList<T>)(object)_data.Videos;
-        return Array.Empty<T>();
+        // A copy taken under the lock, so callers can enumerate it while files are added or cleared
+        _lock.Wait();
+        try
+        {
+            if (typeof(T) == typeof(AudioFluxFile))
+                return (IReadOnlyList<T>)(object)_data.Audio.ToList();
+            if (typeof(T) == typeof(ImageFluxFile))
+                return (IReadOnlyList<T>)(object)_data.Images.ToList();
+            if (typeof(T) == typeof(VideoFluxFile))
+                return (IReadOnlyList<T>)(object)_data.Videos.ToList();
+            return Array.Empty<T>();
+        }
+        finally
+        {
+            _lock.Release();
+        }
     }
 
     /// <summary>

@@ -70,8 +70,10 @@ public class PelreZoService : IDisposable
     public async Task<(System.IO.Stream content, string? fileName)> GetStreamAsync(string relativePath)
     {
         var response = await SendAsync(HttpMethod.Get, relativePath, null, completionOption: HttpCompletionOption.ResponseHeadersRead);
+        if (!response.IsSuccessStatusCode)
+            response.Dispose();
         response.EnsureSuccessStatusCode();
-        // The response is not disposed here; the returned stream depends on it, so the caller owns
+        // On success the response is not disposed here; the returned stream depends on it, so the caller owns
         // the stream and must dispose it.
         var stream = await response.Content.ReadAsStreamAsync();
         var fileName = GetFileNameFromContentDisposition(response.Content.Headers.ContentDisposition);

@@ -15,9 +15,10 @@ public class SettingsService
     private static AppSettings? _cachedSettings;
     private static bool _loaded = false;
     private static readonly string SettingsPath = Path.Combine(DirectoryHelper.DataDirectory, "settings.json");
+    private static readonly string KeyPath = Path.Combine(DirectoryHelper.DataDirectory, "settings.key");
     /// <summary>
-    /// The salt goes into the key derivation, so changing it makes every stored token
-    /// undecryptable.
+    /// The salt goes into the old key derivation, which now only reads tokens saved before the key
+    /// file existed.
     /// </summary>
     private static readonly byte[] Salt = Encoding.UTF8.GetBytes("SETTINGS_SALT_PLACEHOLDER");
 
@@ -118,11 +119,13 @@ public class SettingsService
     /// </summary>
     public static void Reload()
     {
-        // Flags are cleared outside the lock, so a reader at the same moment may briefly see an
-        // unloaded state.
-        _loaded = false;
-        _cachedSettings = null;
-        LoadFromDisk();
+        // The cache is kept until the new settings replace it, so a reader at the same moment gets
+        // the old or the new settings, never none.
+        lock (_lock)
+        {
+            _loaded = false;
+            LoadFromDisk();
+        }
     }
 
     #region Private Methods
@@ -179,6 +182,21 @@ public class SettingsService
 
     private static byte[] GetKey()
     {
+        // A random key, made once and kept beside the settings where only this user may read it
+        if (File.Exists(KeyPath))
+            return File.ReadAllBytes(KeyPath);
+        var key = RandomNumberGenerator.GetBytes(32);
+        Directory.CreateDirectory(DirectoryHelper.DataDirectory);
+        using (var stream = OperatingSystem.IsWindows() ? File.Create(KeyPath) : new FileStream(KeyPath, new FileStreamOptions
+               {
+                   Mode = FileMode.Create, Access = FileAccess.Write, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
+               }))
+            stream.Write(key);
+        return key;
+    }
+
+    private static byte[] GetLegacyKey()
+    {
         // The key depends on machine and user name, so the token cannot be read after moving to
         // another machine or account; Decrypt then returns empty.
         var keyBase = Environment.MachineName + Environment.UserName;
@@ -212,7 +230,8 @@ public class SettingsService
         {
             var encryptedBytes = Convert.FromBase64String(encryptedText);
             using var aes = Aes.Create();
-            aes.Key = GetKey();
+            // A token saved before the key file existed was encrypted with the old key.
+            aes.Key = File.Exists(KeyPath) ? GetKey() : GetLegacyKey();
 
             // BlockSize is in bits; AES uses 128, so the IV is the first 16 bytes.
             var iv = new byte[aes.BlockSize / 8];

@@ -36,6 +36,13 @@ public class ServiceTests
 
         reloaded.ClearFinished<ImageFluxFile>();
         Assert.Empty(new FluxFileService(logger).GetAll<ImageFluxFile>());
+        // The list handed out is a copy, so files can be added while it is enumerated.
+        foreach (var _ in reloaded.GetAll<AudioFluxFile>())
+            reloaded.AddFile(new AudioFluxFile { Uid = Guid.NewGuid(), SourceFilePath = "/nowhere.wav", State = FluxFileState.Queued });
+        // A store whose video list is null keeps its other files.
+        var store = Path.Combine(Helpers.DirectoryHelper.DataDirectory, "files.json");
+        File.WriteAllText(store, File.ReadAllText(store).Replace("\"Videos\": []", "\"Videos\": null"));
+        Assert.Equal(2, new FluxFileService(logger).GetAll<AudioFluxFile>().Count);
         // The events are raised on the thread pool, so they may come a little later.
         for (var i = 0; i < 100 && changed.Count < 3; i++)
             await Task.Delay(50);
@@ -52,6 +59,9 @@ public class ServiceTests
 
         var path = Path.Combine(Helpers.DirectoryHelper.DataDirectory, "settings.json");
         Assert.DoesNotContain("secret-token-123", File.ReadAllText(path));
+        // The key is random and kept apart, where only this user may read it.
+        var key = Path.Combine(Helpers.DirectoryHelper.DataDirectory, "settings.key");
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(key));
         SettingsService.Reload();
         Assert.Equal("secret-token-123", SettingsService.Get().AccessToken);
         Assert.Equal("http://localhost:19999", SettingsService.Get().ServerUrl);
