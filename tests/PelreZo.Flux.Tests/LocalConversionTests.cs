@@ -73,6 +73,22 @@ public class LocalConversionTests
         Assert.Equal(cornerRed, output.GetPixels().GetPixel(0, 0).ToColor()!.R);
     }
 
+    [Fact]
+    public async Task IconHoldsEverySizeEvenFromALargerSource()
+    {
+        var (files, logger) = NewFileService();
+        var processor = new LocalImageProcessor(files, logger);
+        var file = QueueImage(MakeImage(), ResizeMode.Off, "ico");
+
+        files.AddFile(file);
+        var done = await WaitFor<ImageFluxFile>(files, file.Uid, FluxFileState.Completed, FluxFileState.Failed);
+        processor.Dispose();
+
+        Assert.True(done.State == FluxFileState.Completed, done.ErrorMessage);
+        using var icon = new MagickImageCollection(done.OutputFilePath!);
+        Assert.Equal([256u, 128u, 96u, 64u, 48u, 40u, 32u, 24u, 20u, 16u], icon.Select(i => i.Width).ToArray());
+    }
+
     private static string MakeTaggedWav(double seconds = 2)
     {
         var source = Path.Combine(NewFolder(), "take 1.wav");
@@ -111,20 +127,22 @@ public class LocalConversionTests
         Assert.Contains("TAG:title=Sine Song", probe);
     }
 
-    [Fact]
-    public async Task OpusIsWrittenToAnOpusFile()
+    [Theory]
+    [InlineData("opus", "opus", "opus")]
+    [InlineData("ogg", "ogg", "vorbis")]
+    public async Task CodecNamesGiveTheirOwnFileType(string codec, string extension, string written)
     {
         var (files, logger) = NewFileService();
         var processor = new LocalAudioProcessor(files, logger);
         var file = QueueAudio(MakeTaggedWav(), null);
-        file.ProcessingOptions!.Codec = "opus";
+        file.ProcessingOptions!.Codec = codec;
 
         files.AddFile(file);
         var done = await WaitFor<AudioFluxFile>(files, file.Uid, FluxFileState.Completed, FluxFileState.Failed);
         processor.Dispose();
 
-        Assert.Equal(Path.Combine(file.TargetDirectory, "take 1.opus"), done.OutputFilePath);
-        Assert.Contains("codec_name=opus", Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name", "-of", "default=nw=1", done.OutputFilePath!));
+        Assert.Equal(Path.Combine(file.TargetDirectory, "take 1." + extension), done.OutputFilePath);
+        Assert.Contains("codec_name=" + written, Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_name", "-of", "default=nw=1", done.OutputFilePath!));
     }
 
     [Fact]

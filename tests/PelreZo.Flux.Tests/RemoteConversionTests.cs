@@ -239,6 +239,82 @@ public sealed class RemoteConversionTests : IAsyncLifetime
     }
 
     /// <summary>
+    /// Holds the uploads to the server until released, and notes what was posted and when the
+    /// status was answered
+    /// </summary>
+    private sealed class HeldUploads() : DelegatingHandler(new HttpClientHandler())
+    {
+        public readonly TaskCompletionSource Release = new();
+        public readonly List<string> Posted = new();
+        public bool StatusAnswered;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.Method == System.Net.Http.HttpMethod.Post && request.RequestUri!.AbsolutePath.StartsWith("/flux/queue/"))
+            {
+                lock (Posted)
+                    Posted.Add(request.RequestUri.Segments[^1]);
+                await Release.Task;
+            }
+            var response = await base.SendAsync(request, cancellationToken);
+            StatusAnswered |= request.RequestUri!.AbsolutePath.StartsWith("/flux/status/");
+            return response;
+        }
+    }
+
+    /// <summary>
+    /// An event stream whose events the test raises
+    /// </summary>
+    private sealed class RaisedEvents : IPelreZoSseService
+    {
+        public bool IsConnected { get; private set; }
+        public event Action<LibraryFileModel>? OnFileUpdated;
+        public event Action<bool>? OnConnectionStateChanged;
+        public void Raise(LibraryFileModel file) => OnFileUpdated?.Invoke(file);
+        public void Connect() => OnConnectionStateChanged?.Invoke(IsConnected = true);
+        public void Start() { }
+        public Task Stop() => Task.CompletedTask;
+        public Task Reconnect() => Task.CompletedTask;
+        public IDisposable Subscribe(Action<string> handler) => throw new NotSupportedException();
+        public void Dispose() { }
+    }
+
+    [Fact]
+    public async Task UploadQueueKeepsWaitingFilesThroughAReconnectSkipsRemovedOnesAndIgnoresLateEvents()
+    {
+        var (files, _, _, logger) = Client();
+        var held = new HeldUploads();
+        var events = new RaisedEvents();
+        var processor = new PelreZoImageProcessor(files, new SettingsService(), logger, new PelreZoService(new HttpClient(held), new SettingsService(), logger), events);
+        var (uploading, waiting, removed, last) = (Image("png"), Image("png"), Image("png"), Image("png"));
+        // One at a time, so they queue in this order.
+        foreach (var file in new[] { uploading, waiting, removed, last })
+        {
+            files.AddFile(file);
+            for (var i = 0; i < 100 && !logger.GetTail(500).Any(m => m.Message.Contains($"enqueued PelreZo file ({file.Uid})")); i++)
+                await Task.Delay(20);
+        }
+        await processor.RemoveFromQueue("image", removed.Uid);
+
+        // The server knows none of them yet: they are still waiting for or in their upload.
+        events.Connect();
+        for (var i = 0; i < 100 && !held.StatusAnswered; i++)
+            await Task.Delay(50);
+        await Task.Delay(200);
+        Assert.All(files.GetAll<ImageFluxFile>().Where(f => f.Uid != removed.Uid), f => Assert.NotEqual(FluxFileState.Failed, f.State));
+
+        held.Release.SetResult();
+        for (var i = 0; i < 100 && !held.Posted.Contains(last.Uid.ToString()); i++)
+            await Task.Delay(50);
+        Assert.Equal([uploading.Uid, waiting.Uid, last.Uid], held.Posted.Select(Guid.Parse));
+
+        // A late status for a file that has finished changes nothing.
+        files.SetCompleted(uploading);
+        events.Raise(new LibraryFileModel { Uid = uploading.Uid, Status = FileStatus.Processing });
+        Assert.Equal(FluxFileState.Completed, files.GetAll<ImageFluxFile>().Single(f => f.Uid == uploading.Uid).State);
+    }
+
+    /// <summary>
     /// Answers every request with one file whose name climbs out of the folder
     /// </summary>
     private sealed class ClimbingNameHandler : HttpMessageHandler

@@ -122,6 +122,16 @@ public class VideoConversionTests
     }
 
     [Fact]
+    public void FailuresAreNamedByTheirCauseNotByTheStreamMapping()
+    {
+        // ffmpeg lists its stream mapping on every run, before a full disk stops the write.
+        var full = Assert.Throws<InvalidOperationException>(() => Run("ffmpeg", "-xerror", "-f", "lavfi", "-i", "sine=duration=1", "-f", "wav", "-y", "/dev/full")).Message;
+        Assert.StartsWith("There is not enough disk space", FFmpegErrorAnalyzer.Analyze(full));
+        var unmapped = Assert.Throws<InvalidOperationException>(() => Run("ffmpeg", "-f", "lavfi", "-i", "sine=duration=1", "-map", "0:v", "-f", "wav", "-y", "/dev/null")).Message;
+        Assert.StartsWith("Stream mapping failed", FFmpegErrorAnalyzer.Analyze(unmapped));
+    }
+
+    [Fact]
     public async Task CancelStopsFfmpeg()
     {
         var (files, logger) = NewFileService();
@@ -182,6 +192,24 @@ public class VideoConversionTests
         Assert.Contains("-map 0:a:0 -c:a:0 copy -metadata:s:a:0 title=eng 5.1 -disposition:a:0 default", args);
         Assert.Contains("-map 0:s:0 -c:s:0 copy -disposition:s:0 0", args);
         Assert.Contains("-map 0:s:1 -c:s:1 copy -disposition:s:1 default", args);
+    }
+
+    [Fact]
+    public void EncoderChoicesGiveArgumentsTheirEncoderTakes()
+    {
+        var options = new VideoProcessOptions { Container = "mkv" };
+        options.Video.Codec = "h264";
+        options.Video.Encoder = "VAAPI";
+        options.Video.Resolution = VideoResolution.Hd720p;
+        string Args() => string.Join(" ", BuildAll(options, Track("video", "", 0, "h264")));
+
+        // Without scale_vaapi the decoder hands over system-memory frames: scaled there, then uploaded.
+        Assert.Contains("-filter:v:0 scale=1280:720,format=nv12,hwupload", Args());
+        options.Video.Encoder = "amd";
+        Assert.Contains("-c:v:0 h264_amf -qp_p 20", Args());
+        options.Video.Encoder = "CPU";
+        options.Video.Preset = "veryfast";
+        Assert.Contains("-c:v:0 libx264 -crf 20 -preset veryfast", Args());
     }
 
     [Fact]

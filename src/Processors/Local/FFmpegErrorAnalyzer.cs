@@ -38,7 +38,7 @@ public static class FFmpegErrorAnalyzer
         ("Unknown encoder", "The specified video encoder is not available in this ffmpeg build. Try a different encoder."),
         ("Codec not found", "The specified video codec is not supported by this ffmpeg build."),
         ("Error while opening encoder", "The encoder could not be opened. The hardware encoder may not be available, or the parameters may be incompatible."),
-        ("Stream mapping:", "Stream mapping failed. The requested output streams could not be configured. Check that the input file has the expected streams."),
+        ("matches no streams", "Stream mapping failed. The requested output streams could not be configured. Check that the input file has the expected streams."),
         
         // Common FFmpeg Errors
         ("Invalid argument", "An invalid argument was passed to ffmpeg. This may indicate an incompatibility between the encoder and the requested parameters."),

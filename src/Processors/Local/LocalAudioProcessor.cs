@@ -72,17 +72,17 @@ public class LocalAudioProcessor : LocalProcessor<AudioFluxFile>
     private static string GetTargetExtension(AudioFluxFile file)
     {
         // Map codec names to file extensions
-        var codec = file.ProcessingOptions?.Codec?.ToLowerInvariant();
+        var codec = file.ProcessingOptions?.Codec?.Trim().ToLowerInvariant();
         // Unknown codecs fall back to the source extension. These mappings are separate from
         // NormalizeAudioCodec and must be kept in step with it by hand.
         return codec switch
         {
-            "libmp3lame" or "mp3" => "mp3",
+            "libmp3lame" or "mp3" or "lame" => "mp3",
             "aac" => "m4a",
             "flac" => "flac",
-            "libvorbis" or "vorbis" => "ogg",
+            "libvorbis" or "vorbis" or "ogg" => "ogg",
             "libopus" or "opus" => "opus",
-            "wav" or "pcm_s16le" => "wav",
+            "wav" or "pcm_s16le" or "pcm" => "wav",
             _ => Path.GetExtension(file.SourceFilePath).TrimStart('.') // Fallback to source extension
         };
     }

@@ -198,8 +198,7 @@ public class VideoTrack : Track
             if (OperatingSystem.IsWindows())
             {
                 var initDevice = gpuIndex > 0 ? $"d3d11va={gpuAlias}:{gpuInt}" : "d3d11va=" + gpuAlias;
-                // InferDecoder returns "d3d11va" rather than "amf" on Windows, so this branch is
-                // reached only by callers passing "amf" directly.
+                // InferDecoder returns "amf" for AMF encoders on Windows.
                 return ["-init_hw_device", initDevice, "-hwaccel", "d3d11va", "-hwaccel_output_format", sysPixFmt];
             }
 
@@ -261,17 +260,17 @@ public class VideoTrack : Track
 
         // Preset
         if (!string.IsNullOrWhiteSpace(settingsObj.Preset) &&
-            (string.IsNullOrEmpty(settingsObj.Encoder) ||
-             settingsObj.Encoder == "cpu" ||
-             settingsObj.Encoder == "automatic"))
+            (string.IsNullOrEmpty(_encoder) ||
+             _encoder == "cpu" ||
+             _encoder == "automatic"))
         {
             args.Add("-preset");
             args.Add(settingsObj.Preset!);
         }
         else if (string.IsNullOrEmpty(settingsObj.Preset) &&
-                 (string.IsNullOrEmpty(settingsObj.Encoder) ||
-                  settingsObj.Encoder == "cpu" ||
-                  settingsObj.Encoder == "automatic"))
+                 (string.IsNullOrEmpty(_encoder) ||
+                  _encoder == "cpu" ||
+                  _encoder == "automatic"))
         {
             // Map speed to preset for software encoders
             if (settingsObj.Speed > 0)
@@ -325,11 +324,14 @@ public class VideoTrack : Track
         else
         {
             // If hardware scaling isn't available, insert a software scaling filter sequence
-            // e.g. hwdownload → scale=width:height → hwupload
-            _logger.ILog($"No hardware scaling filter available for {_decoder}. Inserting hwdownload → software scale → hwupload", _fileUid);
-            // hwdownload copies frames to system memory. The format filter then sets the upload
-            // pixel format, 8- or 10-bit, and hwupload returns the frames to the device.
-            filters.Add("hwdownload");
+            // e.g. scale=width:height → hwupload
+            _logger.ILog($"No hardware scaling filter available for {_decoder}. Inserting software scale → hwupload", _fileUid);
+            // The decoder already hands over system-memory frames for software scaling, except
+            // qsv, whose frames stay on the device and are copied down by hwdownload first. The
+            // format filter then sets the upload pixel format, 8- or 10-bit, and hwupload returns
+            // the frames to the device.
+            if (_decoder == "qsv")
+                filters.Add("hwdownload");
             filters.Add($"scale={width}:{targetHeight}");
             filters.Add($"format={sysPixFmt}");
             filters.Add("hwupload");
@@ -359,8 +361,9 @@ public class VideoTrack : Track
         if (encoder.Contains("_nvenc")) return "cuda";
         if (encoder.Contains("_qsv")) return "qsv";
         if (encoder.Contains("_vaapi")) return "vaapi";
-        // AMF encoding is paired with a platform decoder: d3d11va on Windows, VAAPI elsewhere.
-        if (encoder.Contains("_amf")) return OperatingSystem.IsWindows() ? "d3d11va" : "vaapi";
+        // AMF encoding is paired with a platform decoder: d3d11va on Windows (the "amf" hardware
+        // parameters), VAAPI elsewhere.
+        if (encoder.Contains("_amf")) return OperatingSystem.IsWindows() ? "amf" : "vaapi";
         if (encoder.Contains("_videotoolbox")) return "videotoolbox";
         if (encoder.Contains("_vulkan")) return "vulkan";
         return null;
@@ -375,7 +378,8 @@ public class VideoTrack : Track
         if (encoder.Contains("_nvenc")) return "-cq";
         if (encoder.Contains("_qsv")) return "-q";
         if (encoder.Contains("_vaapi")) return "-qp";
-        if (encoder.Contains("_amf")) return "-quality";
+        // AMF's -quality picks its speed preset; the quantizer for P-frames sets the quality.
+        if (encoder.Contains("_amf")) return "-qp_p";
         if (encoder.Contains("_vulkan")) return "-q";
         return "-crf";
     }

@@ -25,6 +25,10 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
 
     private readonly ConcurrentDictionary<Guid, Task> _downloads = new();
     private readonly ConcurrentDictionary<Guid, CancellationTokenSource> _uploadTokens = new();
+    /// <summary>
+    /// Files written to the upload channel and not yet handed to the server
+    /// </summary>
+    private readonly ConcurrentDictionary<Guid, byte> _waiting = new();
 
     protected PelreZoProcessor(FluxFileService fileService, SettingsService settingsService, ILogger logger, 
         PelreZoService pelreZoService, IPelreZoSseService sseService)
@@ -83,6 +87,7 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
         {
             _logger.ILog($"New PelreZo file received: '{concrete.SourceFilePath}' ({concrete.Uid})", concrete.Uid);
             // An unbounded channel only refuses writes after the writer has been completed.
+            _waiting[concrete.Uid] = 0;
             if (_queue.Writer.TryWrite(concrete))
             {
                 _logger.DLog($"Successfully enqueued PelreZo file ({concrete.Uid})", concrete.Uid);
@@ -144,10 +149,11 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
                 }
             }
 
-            // Edge Case: Files where uploaded but server died before the client could know, mark them failed
+            // Edge Case: Files where uploaded but server died before the client could know, mark them failed.
+            // Files still waiting for or in their upload are not on the server yet.
             foreach (var missingFile in existingFiles.Values)
             {
-                if (missingFile.State is not FluxFileState.Completed and not FluxFileState.Failed)
+                if (missingFile.State is not FluxFileState.Completed and not FluxFileState.Failed && !_waiting.ContainsKey(missingFile.Uid))
                 {
                     _fileService.SetState(missingFile, FluxFileState.Failed);
                 }
@@ -170,7 +176,9 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
                 }));
             
             T file = _fileService.GetAll<T>().FirstOrDefault(x => x.Uid == obj.Uid);
-            if (file == null)
+            // As in the repopulate pass, Completed and Failed are terminal locally, so a late or
+            // repeated event leaves them as they are.
+            if (file == null || file.State is FluxFileState.Completed or FluxFileState.Failed)
                 return;
             // Shares the same status mapping as the repopulate pass; unknown or earlier statuses
             // map to Queued.
@@ -221,6 +229,9 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
 
     private async Task UploadToPelreZoAsync(T file)
     {
+        // A file aborted or removed while it waited in the channel is not uploaded.
+        if (!_waiting.ContainsKey(file.Uid))
+            return;
         // Registered by Uid so AbortFile and RemoveFromQueue can cancel this upload. Those methods
         // remove and dispose the source themselves, so TryRemove in finally may find nothing and
         // the Dispose there can be a second call.
@@ -257,7 +268,7 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
             content.Add(new StringContent(formulaJson),
                 "formula");
 
-            var response = await PelreZoService.PostAsync($"/flux/queue/{this._MediaType}/{file.Uid}", content, cts.Token);
+            using var response = await PelreZoService.PostAsync($"/flux/queue/{this._MediaType}/{file.Uid}", content, cts.Token);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -277,14 +288,16 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
         finally
         {
             _uploadTokens.TryRemove(file.Uid, out _);
+            _waiting.TryRemove(file.Uid, out _);
             cts.Dispose();
         }
     }
 
     public async Task AbortFile(Guid fileUid)
     {
-        // Cancels a running upload if one exists; the server is told to abort either way, so jobs
-        // already uploaded are stopped too.
+        // Cancels a running upload if one exists, or keeps a waiting one from starting; the server
+        // is told to abort either way, so jobs already uploaded are stopped too.
+        _waiting.TryRemove(fileUid, out _);
         if (_uploadTokens.TryRemove(fileUid, out CancellationTokenSource? cts))
         {
             cts.Cancel();
@@ -306,7 +319,8 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
 
     public async Task RemoveFromQueue(string mediaType, Guid fileUid)
     {
-        // 1. Cancel local upload token
+        // 1. Cancel local upload token, or keep a waiting upload from starting
+        _waiting.TryRemove(fileUid, out _);
         if (_uploadTokens.TryRemove(fileUid, out CancellationTokenSource? cts))
         {
             cts.Cancel();
@@ -354,6 +368,7 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
             // Ask the Service Layer to handle the HTTP work
             var (stream, fileNameFromServer)
                 = await PelreZoService.GetStreamAsync(downloadUrl);
+            await using var download = stream;
             
             string? serverFileName = string.IsNullOrWhiteSpace(fileNameFromServer)
                 ? null
@@ -408,9 +423,15 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
             }
 
             _fileService.SetCompleted(file);
-            // Runs only after SetCompleted; if the delete throws, the catch below marks an already
-            // completed file as failed.
-            await PelreZoService.DeleteFile(file.Uid);
+            // Runs only after SetCompleted; a failed delete leaves the completed file as it is.
+            try
+            {
+                await PelreZoService.DeleteFile(file.Uid);
+            }
+            catch (Exception ex)
+            {
+                _logger.WLog($"Failed to delete job {file.Uid} from the server: {ex.Message}", file.Uid);
+            }
         }
         catch (Exception ex)
         {
