@@ -59,12 +59,13 @@ public class FileLogger : PelreZo.Flux.Interfaces.ILogger, IDisposable
 
     private void Write(LogMessage message, Guid uid)
     {
-        if (_disposed)
-            return;
         // Both writes happen under the same lock, so the main log and the per-uid log receive
-        // lines in the same order.
+        // lines in the same order. Disposed is checked under it too, so no writer opens after
+        // Dispose.
         lock (_lock)
         {
+            if (_disposed)
+                return;
             _messages.Add(message);
             _writer?.WriteLine($"{message.Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{message.Severity}] {message.Message}");
             GetUidWriter(uid).WriteLine($"{message.Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{message.Severity}] {message.Message}");

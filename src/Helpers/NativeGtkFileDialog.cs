@@ -299,8 +299,10 @@ public static class NativeGtkFileDialog
         // The task completes from the response handler, or faults if setup throws.
         var tcs = new TaskCompletionSource<string[]>();
 
-        // Schedule on GLib idle (which runs on the GTK main thread when idle)
-        g_idle_add(_ =>
+        // Schedule on GLib idle (which runs on the GTK main thread when idle). The native side
+        // holds only a function pointer, so a handle keeps the delegate alive until GLib runs it.
+        GCHandle idleHandle = default;
+        GSourceFunc idle = _ =>
         {
             try
             {
@@ -356,10 +358,13 @@ public static class NativeGtkFileDialog
                 tcs.TrySetException(ex);
             }
 
+            idleHandle.Free();
             // Returning false removes the idle source, so each dialog request is shown exactly
             // once.
             return false; // don't repeat this idle source
-        }, nint.Zero);
+        };
+        idleHandle = GCHandle.Alloc(idle);
+        g_idle_add(idle, nint.Zero);
 
         return tcs.Task;
     }
@@ -384,8 +389,8 @@ public static class NativeGtkFileDialog
                 foreach (var pattern in patterns)
                 {
                     // Normalises every pattern to the "*.ext" form. For example, "mp4", ".mp4" and
-                    // "*mp4" all become "*.mp4", while "*.mp4" is kept as is.
-                    string p = pattern.StartsWith("*.") ? pattern : "*." + pattern.TrimStart('*', '.');
+                    // "*mp4" all become "*.mp4", while "*.mp4" and a lone "*" are kept as is.
+                    string p = pattern == "*" || pattern.StartsWith("*.") ? pattern : "*." + pattern.TrimStart('*', '.');
                     gtk_file_filter_add_pattern(filter, p);
                 }
                 gtk_file_chooser_add_filter(dialog, filter);

@@ -78,6 +78,9 @@ public static class LinuxNativeDrop
     [DllImport(LibGObject, EntryPoint = "g_list_free")]
     private static extern void g_list_free(nint list);
 
+    [DllImport(LibGObject, EntryPoint = "g_idle_add")]
+    private static extern uint g_idle_add(nint function, nint data);
+
     #endregion
 
     #region Constants & Structs
@@ -111,6 +114,9 @@ public static class LinuxNativeDrop
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate void GtkCallback(nint widget, nint data);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate bool GSourceFunc(nint data);
     #endregion
 
     #region State Holders
@@ -119,6 +125,7 @@ public static class LinuxNativeDrop
     private static DragDropDelegate _dragDropDelegate;
     private static DragDataReceivedDelegate _dragDataReceivedDelegate;
     private static GtkCallback _containerCallback;
+    private static GSourceFunc _leaveIdleDelegate;
 
     private static System.Action<string[]> _onFilesDropped;
     private static System.Action _onDragOver;
@@ -126,6 +133,8 @@ public static class LinuxNativeDrop
     private static ILogger _logger;
 
     private static bool _isDraggingOver = false;
+    private static bool _dropOnIdle = false;
+    private static bool _dropAwaitingData = false;
     private static readonly List<string> _cachedPaths = new();
     private static nint _uriTargetAtom = nint.Zero;
     private static readonly HashSet<nint> _hookedWidgets = new();
@@ -166,6 +175,7 @@ public static class LinuxNativeDrop
         _dragDropDelegate = OnDragDrop;
         _dragDataReceivedDelegate = OnDragDataReceived;
         _containerCallback = RecursiveHookWidget;
+        _leaveIdleDelegate = OnLeaveIdle;
 
         _hookedWidgets.Clear();
         HookWidgetTree(rootWidget);
@@ -215,6 +225,9 @@ public static class LinuxNativeDrop
 
     private static bool OnDragMotion(nint widget, nint context, int x, int y, uint time, nint user_data)
     {
+        // The drag goes on: a leave just before came from crossing into this widget
+        _dropOnIdle = false;
+
         // 1. Translate coordinate from this specific sub-widget up to the real root Window
         nint rootWindow = gtk_widget_get_toplevel(widget);
         if (rootWindow != nint.Zero)
@@ -273,8 +286,25 @@ public static class LinuxNativeDrop
         _isDraggingOver = false;
         _onDragLeave?.Invoke(); // Removes CSS highlight panel
 
-        // SCENARIO A: Valid release inside the center (inset) margin
+        // SCENARIO A: Valid release inside the center (inset) margin. GTK also sends a leave when
+        // the pointer only moves on to another hooked widget, so the drop waits until the main
+        // loop is idle; a drag-motion on the next widget before then cancels it.
         if (isValidDropZone && _cachedPaths.Count > 0)
+        {
+            _dropOnIdle = true;
+            g_idle_add(Marshal.GetFunctionPointerForDelegate(_leaveIdleDelegate), nint.Zero);
+        }
+        // SCENARIO B: Leaving through the edge margin, dropped outside the window, or cancelled
+        else
+        {
+            _logger?.WLog("[LinuxNativeDrop] Drag exited through edge margin or cancelled. Drop ignored.");
+            _cachedPaths.Clear();
+        }
+    }
+
+    private static bool OnLeaveIdle(nint data)
+    {
+        if (_dropOnIdle && _cachedPaths.Count > 0)
         {
             _logger?.ILog($"[LinuxNativeDrop] Valid drop inside safety bounds! Processing {_cachedPaths.Count} path(s):");
             foreach (var p in _cachedPaths) _logger?.ILog("  -> " + p);
@@ -283,12 +313,8 @@ public static class LinuxNativeDrop
             // NOTE: Clear cached paths here ONLY after triggering the import action
             _cachedPaths.Clear();
         }
-        // SCENARIO B: Leaving through the edge margin, dropped outside the window, or cancelled
-        else
-        {
-            _logger?.WLog("[LinuxNativeDrop] Drag exited through edge margin or cancelled. Drop ignored.");
-            _cachedPaths.Clear();
-        }
+        _dropOnIdle = false;
+        return false; // run once
     }
 
     private static bool OnDragDrop(nint widget, nint context, int x, int y, uint time, nint user_data)
@@ -306,7 +332,8 @@ public static class LinuxNativeDrop
             return true;
         }
 
-        // Fallback fetch if nothing is cached yet
+        // Fallback fetch if nothing is cached yet; the drop completes when the data arrives
+        _dropAwaitingData = true;
         gtk_drag_get_data(widget, context, _uriTargetAtom, time);
         return true;
     }
@@ -347,6 +374,16 @@ public static class LinuxNativeDrop
 
         g_strfreev(urisPtr);
         _logger?.ILog($"[LinuxNativeDrop] Cached {_cachedPaths.Count} path(s).");
+
+        // A drop that came before its data completes now
+        if (_dropAwaitingData)
+        {
+            _dropAwaitingData = false;
+            if (_cachedPaths.Count > 0)
+                _onFilesDropped?.Invoke(_cachedPaths.ToArray());
+            _cachedPaths.Clear();
+            gtk_drag_finish(context, true, false, time);
+        }
     }
 
     private static string ResolvePath(string rawUri)

@@ -30,6 +30,9 @@ public static class WindowsNativeDrop
     [DllImport("ole32.dll")]
     private static extern int RevokeDragDrop(IntPtr hwnd);
 
+    [DllImport("ole32.dll")]
+    private static extern void ReleaseStgMedium(ref STGMEDIUM pmedium);
+
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern uint DragQueryFile(IntPtr hDrop, uint iFile, StringBuilder? lpszFile, uint cch);
 
@@ -157,7 +160,7 @@ public static class WindowsNativeDrop
                 return paths;
 
             // 1. ATTEMPT STANDARD CF_HDROP FIRST
-            paths = TryExtractCFHDrop(dataObject, 1); // CF_HDROP == 1
+            paths = TryExtractCFHDrop(dataObject, 15); // CF_HDROP == 15
             if (paths.Count > 0)
                 return paths;
 
@@ -165,7 +168,7 @@ public static class WindowsNativeDrop
             try
             {
                 // Reached only when the standard CF_HDROP format yielded nothing. Each advertised
-                // format is tried first as an HDROP and then as a Unicode path.
+                // format is tried first as an HDROP (when it is CF_HDROP) and then as a Unicode path.
                 IEnumFORMATETC? enumerator = dataObject.EnumFormatEtc(DATADIR.DATADIR_GET);
                 if (enumerator != null)
                 {
@@ -178,8 +181,9 @@ public static class WindowsNativeDrop
                     {
                         short cfFormat = formats[0].cfFormat;
 
-                        // Try handling this advertised format as CF_HDROP
-                        var hdropPaths = TryExtractCFHDrop(dataObject, cfFormat);
+                        // Try handling this advertised format as CF_HDROP; only that format holds
+                        // a file-drop structure.
+                        var hdropPaths = cfFormat == 15 ? TryExtractCFHDrop(dataObject, cfFormat) : new List<string>();
                         if (hdropPaths.Count > 0)
                         {
                             paths.AddRange(hdropPaths);
@@ -242,6 +246,7 @@ public static class WindowsNativeDrop
                         }
                     }
                 }
+                ReleaseStgMedium(ref medium);
             }
             catch { }
             return paths;
@@ -268,6 +273,7 @@ public static class WindowsNativeDrop
                 if (medium.unionmember != IntPtr.Zero)
                 {
                     string? unicodeStr = Marshal.PtrToStringUni(medium.unionmember);
+                    ReleaseStgMedium(ref medium);
                     if (!string.IsNullOrWhiteSpace(unicodeStr) && File.Exists(unicodeStr))
                     {
                         return unicodeStr;
