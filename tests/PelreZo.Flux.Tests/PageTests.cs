@@ -200,6 +200,35 @@ public sealed class PageTests : ProgramContext
     }
 
     [Fact]
+    public void OptionTemplateReportsThePickPlacesItsMenuAndBringsBackACustomPattern()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            JSInterop.SetupModule("./Gui/Components/DialogOptions/Inputs/TemplateSelector.razor.js")
+                .Setup<PelreZo.Flux.Gui.Components.DialogOptions.Inputs.TemplateSelector.BoundingRect>("getBoundingClientRect", _ => true)
+                .SetResult(new() { Bottom = 120.5, Left = 40.25, Width = 300.5 });
+            string? picked = null;
+            var template = Render<OptionTemplate>(p => p.Add(c => c.Mode, TemplateMode.Audio).Add(c => c.OnValueChanged, value => picked = value));
+            template.Find(".selector-header").Click();
+            // CSS takes numbers with a dot whatever the culture.
+            Assert.Contains("top: 126.5px; left: 40.25px; width: 300.5px;", template.Find(".dropdown-menu").GetAttribute("style"));
+            template.FindAll(".dropdown-item")[1].Click();
+            Assert.Equal("{lang} ({codec!})", picked);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+
+        // A saved pattern that is none of the offered ones opens in custom mode.
+        var saved = Render<OptionTemplate>(p => p.Add(c => c.Mode, TemplateMode.Audio).Add(c => c.Value, "{lang} [{codec!}]"));
+        Assert.Equal("Custom", saved.Find(".selector-header .item-pattern").TextContent);
+        Assert.Equal("{lang} [{codec!}]", saved.Find(".custom-input").GetAttribute("value"));
+    }
+
+    [Fact]
     public void OptionAudioRenameTakesACustomPattern()
     {
         string custom = string.Empty;

@@ -116,8 +116,11 @@ public abstract class ProgramContext : BunitContext
 
     protected override void Dispose(bool disposing)
     {
-        DisposeComponentsAsync().GetAwaiter().GetResult();
-        base.Dispose(disposing);
+        // The web view disposes its services asynchronously, as the DialogService needs.
+        if (disposing)
+            DisposeAsync().AsTask().GetAwaiter().GetResult();
+        else
+            base.Dispose(disposing);
     }
 
     /// <summary>

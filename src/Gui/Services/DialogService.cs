@@ -8,7 +8,7 @@ namespace PelreZo.Flux.Gui.Services;
 /// <summary>
 /// Dialog service
 /// </summary>
-public class DialogService : IDialogService
+public class DialogService : IDialogService, IAsyncDisposable
 {
     private readonly IJSRuntime jsRuntime;
     private DotNetObjectReference<DialogService>? dotNetRef;

@@ -85,6 +85,7 @@ public class OptionEnumSlider<TEnum> : ComponentBase where TEnum : struct, Enum
         // keeps the earlier labels.
         if (AreListsEqual(_items, updatedItems) == false)
         {
+            _itemsCountChanged = _items.Count != updatedItems.Count;
             _items = updatedItems;
         }
 

@@ -122,6 +122,7 @@ public class OptionTemplate : ComponentBase
         {
             await ValueChanged.InvokeAsync(Value);
         }
+        await OnValueChanged.InvokeAsync(Value);
     }
 
     /// <summary>
@@ -145,6 +146,7 @@ public class OptionTemplate : ComponentBase
             {
                 await ValueChanged.InvokeAsync(Value);
             }
+            await OnValueChanged.InvokeAsync(Value);
         }
     }
 

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Components.Web;
 /// Dropdown of music file-naming patterns, each shown with an example file name, plus a final
 /// custom entry.
 /// </summary>
-public class AudioFormatSelector : ComponentBase
+public class AudioFormatSelector : ComponentBase, IAsyncDisposable
 {
     /// <summary>
     /// BasePreviews, BasePatterns and IconClasses are parallel arrays, and RebuildOptions reads the
@@ -135,6 +135,24 @@ public class AudioFormatSelector : ComponentBase
         }
     }
 
+    /// <summary>
+    /// Releases the imported JS module
+    /// </summary>
+    public async ValueTask DisposeAsync()
+    {
+        if (jsModule != null)
+        {
+            try
+            {
+                await jsModule.DisposeAsync();
+            }
+            catch
+            {
+                // Ignore cleanup errors; there may be no browser to reach during disposal
+            }
+        }
+    }
+
     private async Task ToggleDropdown()
     {
         isOpen=!isOpen;
@@ -155,7 +173,7 @@ public class AudioFormatSelector : ComponentBase
                 double top = rect.Bottom + 6;
                 double left = rect.Left;
                 double width = rect.Width;
-                dropdownStyle = $"position: fixed; top: {top}px; left: {left}px; width: {width}px; z-index: 9999;";
+                dropdownStyle = FormattableString.Invariant($"position: fixed; top: {top}px; left: {left}px; width: {width}px; z-index: 9999;");
             }
         }
     }

@@ -120,15 +120,15 @@ public partial class PresetDropdown<TData> : ComponentBase where TData : class, 
                 PresetService.Delete(MediaType, existing.Uid);
         }
 
-        // A case-insensitive match means the name is unchanged, so the preset keeps its Uid and
-        // only its category is saved. The stored name passed here is the old one.
+        // A case-insensitive match means the same preset under the same name, so it keeps its Uid
+        // and is saved with the name as typed, which may differ in case, and its category.
         if (preset.Name.Equals(result.Value.Name, StringComparison.OrdinalIgnoreCase))
         {
             var existing = _allPresets.FirstOrDefault(p => p.Uid == preset.Uid);
             // Data comes from the stored copy first. The live form is used only if that lookup
             // fails, and an empty TData after that, so a rename never silently adopts the form's
             // settings.
-            var updated = PresetService.Save(MediaType, preset.Uid, preset.Name, existing?.Data ?? GetCurrentFormSettings?.Invoke() ?? new TData(), result.Value.Category);
+            var updated = PresetService.Save(MediaType, preset.Uid, result.Value.Name, existing?.Data ?? GetCurrentFormSettings?.Invoke() ?? new TData(), result.Value.Category);
             LoadPresets();
             if (ActivePreset?.Uid == preset.Uid)
                 await SelectPreset(updated);

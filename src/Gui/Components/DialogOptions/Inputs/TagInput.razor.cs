@@ -14,6 +14,7 @@ public class TagInput<TItem> : ComponentBase, IAsyncDisposable
     private IJSObjectReference? _jsModule;
     private IJSObjectReference? _tagInputInstance;
     private DotNetObjectReference<TagInput<TItem>>? _dotnetRef;
+    private bool _disposed;
 
     /// <summary>
     /// Gets or sets the JS runtime
@@ -74,6 +75,9 @@ public class TagInput<TItem> : ComponentBase, IAsyncDisposable
                     initialTags = Value ?? new List<string>(),
                     suggestions = AvailableSuggestions
                 });
+            // Disposed while the setup was awaited: release what the setup made after it.
+            if (_disposed)
+                await DisposeAsync();
         }
     }
 
@@ -94,6 +98,7 @@ public class TagInput<TItem> : ComponentBase, IAsyncDisposable
     /// </summary>
     public async ValueTask DisposeAsync()
     {
+        _disposed = true;
         // The instance is destroyed before its reference is released. Each step has its own try
         // block so a failure in the script teardown does not stop the module and the .NET
         // reference from being released.

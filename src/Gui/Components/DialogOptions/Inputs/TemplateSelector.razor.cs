@@ -8,7 +8,7 @@ using Microsoft.JSInterop;
 
 namespace PelreZo.Flux.Gui.Components.DialogOptions.Inputs;
 
-public class TemplateSelector : ComponentBase
+public class TemplateSelector : ComponentBase, IAsyncDisposable
 {
     /// <summary>
     /// The scoped CSS attribute applied to every element of this component
@@ -88,6 +88,18 @@ public class TemplateSelector : ComponentBase
         lblVariable = Translater.Instant("Labels.Variable");
         lblCustomPlaceholder = Translater.Instant("Labels.CustomVariablePlaceholder");
     }
+
+    protected override void OnParametersSet()
+    {
+        // A saved value that matches no option is a custom pattern, so custom mode and its input
+        // come back with it.
+        if (AllowCustom && !IsCustomSelected && !string.IsNullOrEmpty(Value) && Options.All(o => o.Value != Value))
+        {
+            IsCustomSelected = true;
+            if (string.IsNullOrEmpty(CustomValue) && Value != "Custom")
+                CustomValue = Value;
+        }
+    }
     private async Task ToggleDropdown()
     {
         isOpen = !isOpen;
@@ -106,7 +118,8 @@ public class TemplateSelector : ComponentBase
             {
                 // Places the menu 6px below the header at the same left edge and width, e.g.
                 // Bottom 120, Left 40, Width 300 gives "top: 126px; left: 40px; width: 300px;".
-                dropdownStyle = $"position: fixed; top: {rect.Bottom + 6}px; left: {rect.Left}px; width: {rect.Width}px; z-index: 9999;";
+                // Numbers are written with a dot whatever the culture, as CSS needs.
+                dropdownStyle = FormattableString.Invariant($"position: fixed; top: {rect.Bottom + 6}px; left: {rect.Left}px; width: {rect.Width}px; z-index: 9999;");
             }
         }
     }
@@ -123,9 +136,8 @@ public class TemplateSelector : ComponentBase
 
     private async Task SelectCustom()
     {
-        // IsCustomSelected is internal state. Only SelectCustom sets it and only SelectOption
-        // clears it, so a Value passed in by the parent never switches the component into custom
-        // mode.
+        // IsCustomSelected is internal state. SelectCustom sets it, as does a Value from the parent
+        // that matches no option, and only SelectOption clears it.
         IsCustomSelected = true;
         isOpen = false;
         // The parent receives the literal "Custom". The header and the highlight follow
@@ -153,6 +165,24 @@ public class TemplateSelector : ComponentBase
         // The variable is appended at the end, not at the caret, so "ab" plus "c" gives "abc".
         CustomValue += dlgResult.Value;
         await CustomValueChanged.InvokeAsync(CustomValue);
+    }
+
+    /// <summary>
+    /// Releases the imported JS module
+    /// </summary>
+    public async ValueTask DisposeAsync()
+    {
+        if (jsModule != null)
+        {
+            try
+            {
+                await jsModule.DisposeAsync();
+            }
+            catch
+            {
+                // Ignore cleanup errors; there may be no browser to reach during disposal
+            }
+        }
     }
 
     /// <summary>
