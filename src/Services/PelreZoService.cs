@@ -73,8 +73,8 @@ public class PelreZoService : IDisposable
         if (!response.IsSuccessStatusCode)
             response.Dispose();
         response.EnsureSuccessStatusCode();
-        // On success the response is not disposed here; the returned stream depends on it, so the caller owns
-        // the stream and must dispose it.
+        // On success the response is not disposed here; the returned stream depends on it, so the
+        // caller owns the stream and must dispose it.
         var stream = await response.Content.ReadAsStreamAsync();
         var fileName = GetFileNameFromContentDisposition(response.Content.Headers.ContentDisposition);
         // replace the __SEP__ with the operating system's directory separator
