@@ -35,14 +35,14 @@ public class Program
         // first use by a page.
         var settingsService = app.Services.GetRequiredService<SettingsService>();
         var sseService = app.Services.GetRequiredService<SseService>();
-        var extractorService = app.Services.GetRequiredService<LocalAudioProcessor>();
-        var thumbnailService = app.Services.GetRequiredService<LocalImageProcessor>();
-        var videoThumbnailService = app.Services.GetRequiredService<LocalVideoProcessor>();
+        var localAudioProcessor = app.Services.GetRequiredService<LocalAudioProcessor>();
+        var localImageProcessor = app.Services.GetRequiredService<LocalImageProcessor>();
+        var localVideoProcessor = app.Services.GetRequiredService<LocalVideoProcessor>();
         var pelreZoAudioProcessor = app.Services.GetRequiredService<PelreZoAudioProcessor>();
         var pelreZoImageProcessor = app.Services.GetRequiredService<PelreZoImageProcessor>();
         var pelreZoVideoProcessor = app.Services.GetRequiredService<PelreZoVideoProcessor>();
-        var installService = app.Services.GetRequiredService<ILogger>();
-        installService.ILog("Initializing...");
+        var logger = app.Services.GetRequiredService<ILogger>();
+        logger.ILog("Initializing...");
         
         // The SSE service is started before the window runs.
         sseService.Start();
@@ -86,12 +86,12 @@ public class Program
             }.FirstOrDefault(File.Exists);
             if (iconPath != null)
             {
-                installService.ILog("Icon found at: " + iconPath);
+                logger.ILog("Icon found at: " + iconPath);
                 mainWindow.SetIconFile(iconPath);
             }
             else
             {
-                installService.WLog("[Warning] No suitable icon file (.png or .ico) found in wwwroot.");
+                logger.WLog("[Warning] No suitable icon file (.png or .ico) found in wwwroot.");
             }
         }
         else
@@ -107,8 +107,8 @@ public class Program
         int desiredWindowWidth = resolution.width >= 1920 ? 1440 : Math.Max(900, (int)(resolution.width * 0.85f));
         int desiredWindowHeight = resolution.height >= 1400 ? 1200 : Math.Max(760, (int)(resolution.height * 0.85f));
 
-        installService.ILog($"Screen resolution: {resolution.width}x{resolution.height}");
-        installService.ILog($"Window size: {desiredWindowWidth}x{desiredWindowHeight}");
+        logger.ILog($"Screen resolution: {resolution.width}x{resolution.height}");
+        logger.ILog($"Window size: {desiredWindowWidth}x{desiredWindowHeight}");
         // Location and size are set before Run so the window first appears with them.
         mainWindow.SetUseOsDefaultLocation(true);            
         mainWindow.SetSize(desiredWindowWidth, desiredWindowHeight);

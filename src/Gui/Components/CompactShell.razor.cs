@@ -45,7 +45,7 @@ public class CompactShell : ComponentBase, IDisposable
     /// <summary>The currently selected nav item, used to populate the topbar title.</summary>
     private NavItem? SelectedNavItem { get; set; }
 
-    private string SelectedTItle = string.Empty;
+    private string SelectedTitle = string.Empty;
     private string ServerAddress = string.Empty;
     private string ServerUrl = string.Empty; 
     
@@ -65,7 +65,7 @@ public class CompactShell : ComponentBase, IDisposable
         // OnConnectionStateChanged.
         _isConnected = _sseService.IsConnected;
         // Runs before SetSelectedNavItem, so the first title lookup finds an empty dictionary and
-        // SelectedTItle stays empty until the next location or language change.
+        // SelectedTitle stays empty until the next location or language change.
         Translate();
         ServerUrl = _settingsService.Load()?.ServerUrl ?? string.Empty;
         ServerAddress = ServerUrl.Replace("https://", "").Replace("http://", "").TrimEnd('/');
@@ -104,7 +104,7 @@ public class CompactShell : ComponentBase, IDisposable
             _translations[item.Label] =  Translater.Instant(item.Label);
         }
         // Refreshes the title when only the language changed and the selected item stays the same.
-        SelectedTItle = SelectedNavItem == null ? string.Empty : (_translations.GetValueOrDefault(SelectedNavItem.Label) ?? string.Empty);
+        SelectedTitle = SelectedNavItem == null ? string.Empty : (_translations.GetValueOrDefault(SelectedNavItem.Label) ?? string.Empty);
         
     }
     
@@ -145,7 +145,7 @@ public class CompactShell : ComponentBase, IDisposable
                   string.Equals(item.Link.TrimEnd('/'), absolutePath.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
         // Reads translations already in the dictionary, so it depends on Translate having run for
         // the current language.
-        SelectedTItle = SelectedNavItem == null ? string.Empty : (_translations.GetValueOrDefault(SelectedNavItem.Label) ?? string.Empty);
+        SelectedTitle = SelectedNavItem == null ? string.Empty : (_translations.GetValueOrDefault(SelectedNavItem.Label) ?? string.Empty);
     }
 
     private void OpenServerConsole()
@@ -276,7 +276,7 @@ public class CompactShell : ComponentBase, IDisposable
         builder.OpenElement(51, "span");
         builder.AddAttribute(52, "class", "topbar-title");
         builder.AddAttribute(53, ScopeAttribute);
-        builder.AddContent(54, SelectedTItle);
+        builder.AddContent(54, SelectedTitle);
         builder.CloseElement();
         builder.AddMarkupContent(55, "\n");
 

@@ -186,7 +186,7 @@ public class NewPresetDialog : ComponentBase, IModal
         _isDropdownOpen = false;
     }
 
-    private void preventBlur()
+    private void PreventBlur()
     {
     }
 
@@ -360,7 +360,7 @@ public class NewPresetDialog : ComponentBase, IModal
                 // The foreach variable is new on each pass, so each item's lambda selects its own
                 // category.
                 builder.AddAttribute(73, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectCategory(cat)));
-                builder.AddAttribute(74, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>(this, preventBlur));
+                builder.AddAttribute(74, "onmousedown", EventCallback.Factory.Create<MouseEventArgs>(this, PreventBlur));
                 builder.AddAttribute(75, CssScope);
                 builder.AddContent(76, cat);
                 builder.CloseElement();
