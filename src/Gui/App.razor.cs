@@ -1,51 +1,53 @@
 using PelreZo.Flux.Helpers;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.AspNetCore.Components.Web;
 
 namespace PelreZo.Flux.Gui;
 
 /// <summary>
 /// App component
 /// </summary>
-public class App : Microsoft.AspNetCore.Components.ComponentBase
+public class App : ComponentBase
 {
     /// <inheritdoc />
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // The integer arguments are renderer sequence numbers. Each must stay fixed for its
         // position so diffing matches frames between renders.
-        __builder.OpenComponent<Microsoft.AspNetCore.Components.Routing.Router>(0);
+        builder.OpenComponent<Router>(0);
         // Routes are discovered only in the assembly that holds App.
-        __builder.AddComponentParameter(1, "AppAssembly", (object) Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Reflection.Assembly>(typeof (App).Assembly));
-        __builder.AddAttribute(2, "Found", (Microsoft.AspNetCore.Components.RenderFragment<Microsoft.AspNetCore.Components.RouteData>) (routeData => (__builder2 =>
+        builder.AddComponentParameter(1, "AppAssembly", typeof(App).Assembly);
+        builder.AddAttribute(2, "Found", (RenderFragment<RouteData>)(routeData => routeBuilder =>
         {
-            __builder2.OpenComponent<Microsoft.AspNetCore.Components.RouteView>(3);
-            __builder2.AddComponentParameter(4, "RouteData", (object) Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Microsoft.AspNetCore.Components.RouteData>(routeData));
+            routeBuilder.OpenComponent<RouteView>(3);
+            routeBuilder.AddComponentParameter(4, "RouteData", routeData);
             // Pages without their own layout are rendered inside MainLayout.
-            __builder2.AddComponentParameter(5, "DefaultLayout", (object) Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Type>(typeof (MainLayout)));
-            __builder2.CloseComponent();
-        })));
+            routeBuilder.AddComponentParameter(5, "DefaultLayout", typeof(MainLayout));
+            routeBuilder.CloseComponent();
+        }));
         // Shown when no route matches. The title, heading and text all come from Translater, so it
         // must already be initialized.
-        __builder.AddAttribute(6, "NotFound", (Microsoft.AspNetCore.Components.RenderFragment) (__builder2 =>
+        builder.AddAttribute(6, "NotFound", (RenderFragment)(notFoundBuilder =>
         {
-            __builder2.OpenComponent<Microsoft.AspNetCore.Components.Web.PageTitle>(7);
-            __builder2.AddAttribute(8, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment) (__builder3 =>
+            notFoundBuilder.OpenComponent<PageTitle>(7);
+            notFoundBuilder.AddAttribute(8, "ChildContent", (RenderFragment)(contentBuilder =>
             {
-                __builder3.AddContent(9, Translater.Instant("Messages.PageNotFound"));
+                contentBuilder.AddContent(9, Translater.Instant("Messages.PageNotFound"));
             }));
-            __builder2.CloseComponent();
-            __builder2.AddMarkupContent(10, "\n        ");
-            __builder2.OpenElement(11, "div");
-            __builder2.AddAttribute(12, "class", "flex-col p-lg");
-            __builder2.OpenElement(13, "h2");
-            __builder2.AddContent(14, Translater.Instant("Messages.PageNotFound"));
-            __builder2.CloseElement();
-            __builder2.AddMarkupContent(15, "\n            ");
-            __builder2.OpenElement(16, "p");
-            __builder2.AddContent(17, Translater.Instant("Messages.NoPageMatches"));
-            __builder2.CloseElement();
-            __builder2.CloseElement();
+            notFoundBuilder.CloseComponent();
+            notFoundBuilder.AddMarkupContent(10, "\n        ");
+            notFoundBuilder.OpenElement(11, "div");
+            notFoundBuilder.AddAttribute(12, "class", "flex-col p-lg");
+            notFoundBuilder.OpenElement(13, "h2");
+            notFoundBuilder.AddContent(14, Translater.Instant("Messages.PageNotFound"));
+            notFoundBuilder.CloseElement();
+            notFoundBuilder.AddMarkupContent(15, "\n            ");
+            notFoundBuilder.OpenElement(16, "p");
+            notFoundBuilder.AddContent(17, Translater.Instant("Messages.NoPageMatches"));
+            notFoundBuilder.CloseElement();
+            notFoundBuilder.CloseElement();
         }));
-        __builder.CloseComponent();
+        builder.CloseComponent();
     }
 }

@@ -98,7 +98,7 @@ public class Settings : ComponentBase, IDisposable
         // closed page is not re-rendered from the static event.
         if (firstRender)
         {
-            Helpers.Translater.LanguageChanged += StateHasChanged;
+            Translater.LanguageChanged += StateHasChanged;
         }
     }
 
@@ -108,20 +108,20 @@ public class Settings : ComponentBase, IDisposable
     private void LoadTranslations()
     {
         // Page headings
-        lblTitle = Helpers.Translater.Instant("Pages.Settings.Title");
-        lblLanguage = Helpers.Translater.Instant("Pages.Settings.Language");
-        lblLanguageDescription = Helpers.Translater.Instant("Pages.Settings.LanguageDescription");
-        lblServerUrl = Helpers.Translater.Instant("Pages.Settings.ServerUrl");
-        lblServerUrlDescription = Helpers.Translater.Instant("Pages.Settings.ServerUrlDescription");
-        lblAuthorization = Helpers.Translater.Instant("Pages.Settings.Authorization");
-        lblAuthorizationDescription = Helpers.Translater.Instant("Pages.Settings.AuthorizationDescription");
-        lblWaitingForAuthorization = Helpers.Translater.Instant("Pages.Settings.WaitingForAuthorization");
-        lblNoTokenReceived = Helpers.Translater.Instant("Pages.Settings.NoTokenReceived");
-        lblAuthorizedSuccessfully = Helpers.Translater.Instant("Pages.Settings.AuthorizedSuccessfully");
-        lblAuthorizationCancelled = Helpers.Translater.Instant("Pages.Settings.AuthorizationCancelled");
-        lblError = Helpers.Translater.Instant("Pages.Settings.Error");
-        btnAuthorize = Helpers.Translater.Instant("Buttons.Authorize");
-        btnCancel = Helpers.Translater.Instant("Labels.Cancel");
+        lblTitle = Translater.Instant("Pages.Settings.Title");
+        lblLanguage = Translater.Instant("Pages.Settings.Language");
+        lblLanguageDescription = Translater.Instant("Pages.Settings.LanguageDescription");
+        lblServerUrl = Translater.Instant("Pages.Settings.ServerUrl");
+        lblServerUrlDescription = Translater.Instant("Pages.Settings.ServerUrlDescription");
+        lblAuthorization = Translater.Instant("Pages.Settings.Authorization");
+        lblAuthorizationDescription = Translater.Instant("Pages.Settings.AuthorizationDescription");
+        lblWaitingForAuthorization = Translater.Instant("Pages.Settings.WaitingForAuthorization");
+        lblNoTokenReceived = Translater.Instant("Pages.Settings.NoTokenReceived");
+        lblAuthorizedSuccessfully = Translater.Instant("Pages.Settings.AuthorizedSuccessfully");
+        lblAuthorizationCancelled = Translater.Instant("Pages.Settings.AuthorizationCancelled");
+        lblError = Translater.Instant("Pages.Settings.Error");
+        btnAuthorize = Translater.Instant("Buttons.Authorize");
+        btnCancel = Translater.Instant("Labels.Cancel");
     }
 
     /// <summary>
@@ -130,7 +130,7 @@ public class Settings : ComponentBase, IDisposable
     public void Dispose()
     {
         // Unsubscribe from language changes
-        PelreZo.Flux.Helpers.Translater.LanguageChanged -= StateHasChanged;
+        Translater.LanguageChanged -= StateHasChanged;
     }
 
     /// <summary>

@@ -12,7 +12,6 @@ namespace PelreZo.Flux.Gui.Components.ConversionDialogs;
 using PelreZo.Flux.Interfaces;
 
 using System.Collections.Generic;
-using System.Threading.Tasks;
 
 /// <summary>
 /// Modal dialog that gathers audio conversion settings and completes TaskCompletionSource with an
@@ -333,7 +332,7 @@ public class AudioConversionDialog : ComponentBase, IDialog
 
         builder.OpenComponent<OptionButtonGroup>(29);
         builder.AddComponentParameter(30, "Title", lblCodec);
-        builder.AddComponentParameter(31, "Items", (IEnumerable<string>)AvailableCodecs);
+        builder.AddComponentParameter(31, "Items", AvailableCodecs);
         builder.AddComponentParameter(32, "Icon", "fas fa-file-audio");
         builder.AddComponentParameter(33, "SelectedItem", Model.Codec);
         builder.AddComponentParameter(34, "OnSelectedChanged", EventCallback.Factory.Create<string>(this, HandleCodecChanged));
@@ -388,7 +387,7 @@ public class AudioConversionDialog : ComponentBase, IDialog
             if (NormalizationEnabled)
             {
                 builder.OpenComponent<OptionButtonGroup>(64);
-                builder.AddComponentParameter(65, "Items", (IEnumerable<string>)AvailableNormalizationModes);
+                builder.AddComponentParameter(65, "Items", AvailableNormalizationModes);
                 builder.AddComponentParameter(66, "SelectedItem", SelectedNormalizationLabel);
                 builder.AddComponentParameter(67, "OnSelectedChanged", EventCallback.Factory.Create<string>(this, HandleNormalizationModeChanged));
                 builder.CloseComponent();

@@ -256,7 +256,7 @@ public class ImageConversionDialog : ComponentBase, IDialog
 
         builder.OpenComponent<OptionButtonGroup>(26);
         builder.AddComponentParameter(27, "Title", lblFormat);
-        builder.AddComponentParameter(28, "Items", (IEnumerable<string>)AvailableFormats);
+        builder.AddComponentParameter(28, "Items", AvailableFormats);
         builder.AddComponentParameter(29, "Icon", "fas fa-image");
         builder.AddComponentParameter(30, "SelectedItem", Model.Format);
         builder.AddComponentParameter(31, "OnSelectedChanged", EventCallback.Factory.Create<string>(this, HandleFormatChanged));

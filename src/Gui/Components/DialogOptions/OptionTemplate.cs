@@ -287,7 +287,7 @@ public class OptionTemplate : ComponentBase
         builder.AddComponentParameter(102, "ValueChanged", EventCallback.Factory.Create<string>(this, HandleValueChanged));
         builder.AddComponentParameter(103, "CustomValue", CustomValue);
         builder.AddComponentParameter(104, "CustomValueChanged", EventCallback.Factory.Create<string>(this, HandleCustomValueChanged));
-        builder.AddComponentParameter(105, "Options", (IEnumerable<TemplateOption>)_Options);
+        builder.AddComponentParameter(105, "Options", _Options);
         // The custom entry is always offered, and its text reaches HandleCustomValueChanged.
         builder.AddComponentParameter(106, "AllowCustom", true);
         builder.AddComponentParameter(107, "Variables", _Variables);

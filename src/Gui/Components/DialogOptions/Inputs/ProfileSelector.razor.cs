@@ -128,7 +128,7 @@ public class ProfileSelector<T> : ComponentBase
         // HandleChanged maps it back by index. This numbering must follow the same order as
         // FlattenOptions. For example, a group holding two items followed by one plain item gives
         // the values 0, 1 and 2.
-        builder.AddAttribute(1, "value", (object)index);
+        builder.AddAttribute(1, "value", index);
         // Every option whose value equals Value is marked. When values repeat, more than one
         // option can carry the attribute.
         builder.AddAttribute(2, "selected", EqualityComparer<T>.Default.Equals(option.Value, Value));
