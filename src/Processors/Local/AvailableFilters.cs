@@ -60,32 +60,32 @@ public class AvailableFilters
         var sb = new StringBuilder();
         // PadRight never truncates, so a label of 24 characters or more runs straight into its
         // value with no space.
-        void L(string name, bool value) => sb.AppendLine($"{name.PadRight(24)}{value}");
+        void AddLine(string name, bool value) => sb.AppendLine($"{name.PadRight(24)}{value}");
 
-        L("libplacebo:", Libplacebo);
-        L("zscale:", Zscale);
-        L("crop_cuda:", CropCuda);
-        L("vpp_cuda:", VppCuda);
-        L("scale_cuda:", ScaleCuda);
-        L("scale_npp:", ScaleNpp);
-        L("libplacebo_cuda:", LibplaceboCuda);
-        L("nvdenoise:", NvDenoise);
-        L("scale_vaapi:", ScaleVaapi);
-        L("deinterlace_vaapi:", DeinterlaceVaapi);
-        L("tonemap_vaapi:", TonemapVaapi);
-        L("denoise_vaapi:", DenoiseVaapi);
-        L("scale_qsv:", ScaleQsv);
-        L("deinterlace_qsv:", DeinterlaceQsv);
-        L("vpp_qsv:", VppQsv);
-        L("tonemap_qsv:", TonemapQsv);
-        L("denoise_qsv:", DenoiseQsv);
-        L("scale_amf:", ScaleAmf);
-        L("deinterlace_amf:", DeinterlaceAmf);
-        L("tonemap_opencl:", TonemapOpencl);
+        AddLine("libplacebo:", Libplacebo);
+        AddLine("zscale:", Zscale);
+        AddLine("crop_cuda:", CropCuda);
+        AddLine("vpp_cuda:", VppCuda);
+        AddLine("scale_cuda:", ScaleCuda);
+        AddLine("scale_npp:", ScaleNpp);
+        AddLine("libplacebo_cuda:", LibplaceboCuda);
+        AddLine("nvdenoise:", NvDenoise);
+        AddLine("scale_vaapi:", ScaleVaapi);
+        AddLine("deinterlace_vaapi:", DeinterlaceVaapi);
+        AddLine("tonemap_vaapi:", TonemapVaapi);
+        AddLine("denoise_vaapi:", DenoiseVaapi);
+        AddLine("scale_qsv:", ScaleQsv);
+        AddLine("deinterlace_qsv:", DeinterlaceQsv);
+        AddLine("vpp_qsv:", VppQsv);
+        AddLine("tonemap_qsv:", TonemapQsv);
+        AddLine("denoise_qsv:", DenoiseQsv);
+        AddLine("scale_amf:", ScaleAmf);
+        AddLine("deinterlace_amf:", DeinterlaceAmf);
+        AddLine("tonemap_opencl:", TonemapOpencl);
         // The label names the ffmpeg filter rather than the property, so DenoiseOpencl appears as
         // nlmeans_opencl and DenoiseCpu as hqdn3d.
-        L("nlmeans_opencl:", DenoiseOpencl);
-        L("hqdn3d (CPU):", DenoiseCpu);
+        AddLine("nlmeans_opencl:", DenoiseOpencl);
+        AddLine("hqdn3d (CPU):", DenoiseCpu);
         return sb.ToString();
     }
 }

@@ -115,7 +115,7 @@ public class VideoTrack : Track
 
         // A single device alias and index 0 are used, so the gpuIndex > 0 branches below are never
         // taken from this caller.
-        var (gpuAlias, gpuIndex) = (("gpu", 0));
+        var (gpuAlias, gpuIndex) = ("gpu", 0);
         var sysPixFmt = _is10Bit ? "p010le" : "nv12";
 
         // Do we need software scaling? If hwaccel_output_format=software was used,
@@ -123,8 +123,7 @@ public class VideoTrack : Track
         // (scale_cuda, scale_qsv, etc.) won't work because they expect hardware frames.
         var requiresSoftwareFiltering = _needsScale && !HasHardwareScaling();
 
-        var result = BuildHardwareParameters(_decoder, gpuAlias, gpuIndex, sysPixFmt, requiresSoftwareFiltering);
-        return result;
+        return BuildHardwareParameters(_decoder, gpuAlias, gpuIndex, sysPixFmt, requiresSoftwareFiltering);
     }
 
     private bool HasHardwareScaling() => _decoder switch
@@ -140,9 +139,8 @@ public class VideoTrack : Track
         string? decoder, string gpuAlias, int gpuIndex, string sysPixFmt,
         bool requiresSoftwareFiltering)
     {
-        var gpuInt = gpuIndex;
         // Linux render nodes start at 128, so GPU index 1 becomes /dev/dri/renderD129.
-        var gpuIdx = "/dev/dri/renderD" + (128 + gpuIndex);
+        var renderDevice = "/dev/dri/renderD" + (128 + gpuIndex);
 
         if (decoder == "vaapi")
         {
@@ -151,7 +149,7 @@ public class VideoTrack : Track
             var pixFmt = requiresSoftwareFiltering ? sysPixFmt : "vaapi";
             return
             [
-                "-init_hw_device", (gpuIndex > 0) ? ("vaapi=" + gpuAlias + ":" + gpuIdx) : ("vaapi=" + gpuAlias),
+                "-init_hw_device", (gpuIndex > 0) ? ("vaapi=" + gpuAlias + ":" + renderDevice) : ("vaapi=" + gpuAlias),
                 "-filter_hw_device", gpuAlias,
                 "-hwaccel", "vaapi",
                 "-hwaccel_output_format", pixFmt,
@@ -165,8 +163,8 @@ public class VideoTrack : Track
             // render node through child_device.
             var initDevice = gpuIndex > 0
                 ? (OperatingSystem.IsWindows()
-                    ? ($"qsv={gpuAlias}:{gpuInt}")
-                    : ("qsv=" + gpuAlias + ":hw_any,child_device=" + gpuIdx))
+                    ? ($"qsv={gpuAlias}:{gpuIndex}")
+                    : ("qsv=" + gpuAlias + ":hw_any,child_device=" + renderDevice))
                 : "qsv=" + gpuAlias;
 
             return
@@ -181,7 +179,7 @@ public class VideoTrack : Track
         if (decoder == "cuda")
         {
             var pixFmt = requiresSoftwareFiltering ? sysPixFmt : "cuda";
-            var initDevice = gpuIndex > 0 ? $"cuda={gpuAlias}:{gpuInt}" : "cuda=" + gpuAlias;
+            var initDevice = gpuIndex > 0 ? $"cuda={gpuAlias}:{gpuIndex}" : "cuda=" + gpuAlias;
             return
             [
                 "-init_hw_device", initDevice,
@@ -197,7 +195,7 @@ public class VideoTrack : Track
             // whether or not scaling is needed.
             if (OperatingSystem.IsWindows())
             {
-                var initDevice = gpuIndex > 0 ? $"d3d11va={gpuAlias}:{gpuInt}" : "d3d11va=" + gpuAlias;
+                var initDevice = gpuIndex > 0 ? $"d3d11va={gpuAlias}:{gpuIndex}" : "d3d11va=" + gpuAlias;
                 // InferDecoder returns "amf" for AMF encoders on Windows.
                 return ["-init_hw_device", initDevice, "-hwaccel", "d3d11va", "-hwaccel_output_format", sysPixFmt];
             }
@@ -205,7 +203,7 @@ public class VideoTrack : Track
             var pixFmt = requiresSoftwareFiltering ? sysPixFmt : "vaapi";
             return
             [
-                "-init_hw_device", (gpuIndex > 0) ? ("vaapi=" + gpuAlias + ":" + gpuIdx) : ("vaapi=" + gpuAlias),
+                "-init_hw_device", (gpuIndex > 0) ? ("vaapi=" + gpuAlias + ":" + renderDevice) : ("vaapi=" + gpuAlias),
                 "-filter_hw_device", gpuAlias,
                 "-hwaccel", "vaapi",
                 "-hwaccel_output_format", pixFmt,
@@ -231,51 +229,51 @@ public class VideoTrack : Track
 
     private void BuildEncodingParameters(List<string> args, List<string> settings)
     {
-        var settingsObj = _options.Video;
+        var videoSettings = _options.Video;
 
         // Optimized uses the same quality path as Crf. A zero quality or zero bitrate adds no rate
         // flag, which leaves the encoder's default in effect.
-        if (settingsObj.EncodingMethod is VideoEncodingMethod.Quality or VideoEncodingMethod.Optimized)
+        if (videoSettings.EncodingMethod is VideoEncodingMethod.Quality or VideoEncodingMethod.Optimized)
         {
-            if (settingsObj.Quality > 0)
+            if (videoSettings.Quality > 0)
             {
                 // The user quality is translated per encoder, because each hardware encoder has
                 // its own quality flag and scale.
-                var ffmpegQuality = LocalVideoQuality.MapQualityToCrf(_ffmpegEncoder, settingsObj.Quality);
+                var ffmpegQuality = LocalVideoQuality.MapQualityToCrf(_ffmpegEncoder, videoSettings.Quality);
                 var qualityFlag = GetQualityFlag(_ffmpegEncoder);
                 args.Add(qualityFlag);
                 args.Add(ffmpegQuality.ToString());
                 settings.Add($"{qualityFlag}={ffmpegQuality}");
             }
         }
-        else if (settingsObj.EncodingMethod == VideoEncodingMethod.Bitrate)
+        else if (videoSettings.EncodingMethod == VideoEncodingMethod.Bitrate)
         {
-            if (settingsObj.Bitrate > 0)
+            if (videoSettings.Bitrate > 0)
             {
                 args.Add("-b:v");
-                args.Add($"{settingsObj.Bitrate}k");
-                settings.Add($"bitrate={settingsObj.Bitrate}k");
+                args.Add($"{videoSettings.Bitrate}k");
+                settings.Add($"bitrate={videoSettings.Bitrate}k");
             }
         }
 
         // Preset
-        if (!string.IsNullOrWhiteSpace(settingsObj.Preset) &&
+        if (!string.IsNullOrWhiteSpace(videoSettings.Preset) &&
             (string.IsNullOrEmpty(_encoder) ||
              _encoder == "cpu" ||
              _encoder == "automatic"))
         {
             args.Add("-preset");
-            args.Add(settingsObj.Preset!);
+            args.Add(videoSettings.Preset);
         }
-        else if (string.IsNullOrEmpty(settingsObj.Preset) &&
+        else if (string.IsNullOrEmpty(videoSettings.Preset) &&
                  (string.IsNullOrEmpty(_encoder) ||
                   _encoder == "cpu" ||
                   _encoder == "automatic"))
         {
             // Map speed to preset for software encoders
-            if (settingsObj.Speed > 0)
+            if (videoSettings.Speed > 0)
             {
-                var speedPreset = MapSpeedToPreset(settingsObj.Speed);
+                var speedPreset = MapSpeedToPreset(videoSettings.Speed);
                 args.Add("-preset");
                 args.Add(speedPreset);
             }
