@@ -45,10 +45,9 @@ public class LocalAudioProcessor : LocalProcessor<AudioFluxFile>
             resolvedFileName = Path.GetFileNameWithoutExtension(file.SourceFilePath) + (extension.StartsWith('.') ? extension : "." + extension);
         }
         
-        var outputFileName = resolvedFileName;
         // The resolved name may contain subfolders, so the directory is taken from the combined
         // path rather than from TargetDirectory.
-        file.OutputFilePath = Path.Combine(file.TargetDirectory, outputFileName);
+        file.OutputFilePath = Path.Combine(file.TargetDirectory, resolvedFileName);
 
         // Ensure target directory exists
         var directory = Path.GetDirectoryName(file.OutputFilePath);

@@ -37,7 +37,7 @@ public class LocalImageProcessor : LocalProcessor<ImageFluxFile>
 
         // For SVG sources, explicitly set a transparent background and a high DPI to preserve
         // the SVG's transparent areas and render at a usable size.
-        bool isSvg = System.IO.Path.GetExtension(file.SourceFilePath)
+        bool isSvg = Path.GetExtension(file.SourceFilePath)
             .Equals(".svg", StringComparison.OrdinalIgnoreCase);
 
         // The transparent background and 300 DPI settings are applied only to SVG reads; other
@@ -90,14 +90,14 @@ public class LocalImageProcessor : LocalProcessor<ImageFluxFile>
                         // FillArea scales up until both sides cover the target, then the crop
                         // removes the centred overflow. For example, 400x200 into 100x100 scales
                         // to 200x100, then crops 50 px from each side.
-                        image.Crop((uint)width, (uint)height, Gravity.Center);
+                        image.Crop(width, height, Gravity.Center);
                         break;
 
                     case Common.ResizeMode.Pad:
                         // Pad: Letterbox the image centered on a black background
                         image.Resize(new MagickGeometry(width, height));
                         
-                        canvas = new MagickImage(MagickColors.Black, (uint)width, (uint)height);
+                        canvas = new MagickImage(MagickColors.Black, width, height);
                         // After a Contain-style resize the image is never larger than the box, so
                         // the unsigned subtraction cannot go below zero. For example, a 200x100
                         // image in a 200x200 box gives y = 50.
@@ -201,7 +201,7 @@ public class LocalImageProcessor : LocalProcessor<ImageFluxFile>
             if (!string.IsNullOrWhiteSpace(dateTaken))
             {
                 // Exif date format usually is "yyyy:MM:dd HH:mm:ss"
-                if (DateTime.TryParseExact(dateTaken!, "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dt))
+                if (DateTime.TryParseExact(dateTaken, "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dt))
                 {
                     metadata["DateTaken"] = dt;
                     metadata["Year"] = dt.Year;

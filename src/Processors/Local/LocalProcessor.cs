@@ -40,7 +40,7 @@ public abstract class LocalProcessor<T> where T : FluxFile
     /// </summary>
     protected readonly string _ffprobePath;
 
-    private readonly MediaType _MediaType;
+    private readonly MediaType _mediaType;
 
     private readonly string _mediaTypeString;
 
@@ -54,8 +54,8 @@ public abstract class LocalProcessor<T> where T : FluxFile
         TypeName = GetType().Name;
         // Any T that is neither ImageFluxFile nor AudioFluxFile is treated as video, so a new file
         // type falls through to MediaType.Video.
-        _MediaType = typeof(T) == typeof(ImageFluxFile) ? MediaType.Image : (typeof(T) == typeof(AudioFluxFile) ? MediaType.Audio : MediaType.Video);
-        _mediaTypeString = _MediaType.ToString().ToLower();
+        _mediaType = typeof(T) == typeof(ImageFluxFile) ? MediaType.Image : (typeof(T) == typeof(AudioFluxFile) ? MediaType.Audio : MediaType.Video);
+        _mediaTypeString = _mediaType.ToString().ToLower();
         _fileService = fileService;
         _logger = logger;
         // Both paths are resolved once here; when no known install location exists, the bare

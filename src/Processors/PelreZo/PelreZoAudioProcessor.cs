@@ -1,4 +1,5 @@
 using PelreZo.Flux.Models;
+using PelreZo.Flux.Processors.Local;
 using PelreZo.Shared.Models.FormulaData;
 using PelreZo.Wire.Public;
 
@@ -56,7 +57,7 @@ public class PelreZoAudioProcessor : PelreZoProcessor<AudioFluxFile>
         {
             // Probes with the bare "ffprobe" name, which relies on PATH lookup and not the
             // resolved path used by the local processors.
-            var metadata = await global::PelreZo.Flux.Processors.Local.AudioMetadataProbe.ProbeAsync("ffprobe", currentPath, _logger, file.Uid);
+            var metadata = await AudioMetadataProbe.ProbeAsync("ffprobe", currentPath, _logger, file.Uid);
 
             var extension = Path.GetExtension(currentPath).TrimStart('.');
             // A path with no extension is named as mp3 so the template still gets an extension.
@@ -68,7 +69,7 @@ public class PelreZoAudioProcessor : PelreZoProcessor<AudioFluxFile>
                 metadataStr += $"  - {k}: {metadata[k]}\n";
             _logger.ILog(metadataStr.Trim());
 
-            var newFileName = global::PelreZo.Flux.Processors.Local.AudioMetadataProbe.ResolveFileName(
+            var newFileName = AudioMetadataProbe.ResolveFileName(
                 file.OutputFormat,
                 metadata,
                 extension,

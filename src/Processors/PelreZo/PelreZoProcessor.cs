@@ -19,7 +19,7 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
     protected readonly FluxFileService _fileService;
 
     private readonly string TypeName;
-    private readonly MediaType _MediaType;
+    private readonly MediaType _mediaType;
 
     protected abstract Result<object> GetUploadFormula(T file);
 
@@ -36,10 +36,9 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
         this.PelreZoService = pelreZoService;
         this.SseService = sseService;
         this.SettingsService = settingsService;
-        this._logger = logger;
         // The media type comes from the generic argument's name; any T other than the three known
         // file types fails at construction.
-        _MediaType = typeof(T).Name switch
+        _mediaType = typeof(T).Name switch
         {
             nameof(AudioFluxFile) => MediaType.Audio,
             nameof(ImageFluxFile) => MediaType.Image,
@@ -114,7 +113,7 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
         try
         {
             // The server expects the lowercase media type name in this query.
-            var serverFiles = await PelreZoService.GetServerFiles(_MediaType.ToString().ToLower());
+            var serverFiles = await PelreZoService.GetServerFiles(_mediaType.ToString().ToLower());
             var existingFiles = _fileService.GetAll<T>().Where(f => f.Processor == ProcessorType.PelreZo).ToDictionary(f => f.Uid);
 
             foreach (var serverFile in serverFiles)
@@ -165,24 +164,24 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
         }
     }
 
-    private void OnFileUpdated(LibraryFileModel obj)
+    private void OnFileUpdated(LibraryFileModel update)
     {
         try
         {
-            _logger?.ILog("File Updated:\n" + JsonSerializer.Serialize(obj,
+            _logger?.ILog("File Updated:\n" + JsonSerializer.Serialize(update,
                 new JsonSerializerOptions()
                 {
                     WriteIndented = true
                 }));
             
-            T file = _fileService.GetAll<T>().FirstOrDefault(x => x.Uid == obj.Uid);
+            T file = _fileService.GetAll<T>().FirstOrDefault(x => x.Uid == update.Uid);
             // As in the repopulate pass, Completed and Failed are terminal locally, so a late or
             // repeated event leaves them as they are.
             if (file == null || file.State is FluxFileState.Completed or FluxFileState.Failed)
                 return;
             // Shares the same status mapping as the repopulate pass; unknown or earlier statuses
             // map to Queued.
-            switch (obj.Status)
+            switch (update.Status)
             {
                 case FileStatus.Processed:
                     DownloadCompletedFile(file);
@@ -200,7 +199,7 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
         }
         catch (Exception ex)
         {
-            _logger?.WLog($"Error processing file update for {obj.Uid}: {ex.Message}");
+            _logger?.WLog($"Error processing file update for {update.Uid}: {ex.Message}");
         }
     }
 
@@ -268,7 +267,7 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
             content.Add(new StringContent(formulaJson),
                 "formula");
 
-            using var response = await PelreZoService.PostAsync($"/flux/queue/{this._MediaType}/{file.Uid}", content, cts.Token);
+            using var response = await PelreZoService.PostAsync($"/flux/queue/{this._mediaType}/{file.Uid}", content, cts.Token);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -440,7 +439,6 @@ public abstract class PelreZoProcessor<T> where T : FluxFile
         }
         finally
         {
-            Task? _;
             _downloads.TryRemove(file.Uid, out _);
         }
     }
