@@ -10,7 +10,7 @@ using PelreZo.Flux.Models;
 /// Writes every message to one main log, and messages given a uid also to logs/&lt;uid&gt;.log. All
 /// messages are also kept in memory for GetTail.
 /// </summary>
-public class FileLogger : PelreZo.Flux.Interfaces.ILogger, IDisposable
+public class FileLogger : ILogger, IDisposable
 {
     private readonly string _logPath;
     private readonly string _logsDirectory;

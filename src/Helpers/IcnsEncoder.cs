@@ -9,7 +9,7 @@ namespace PelreZo.Flux.Helpers;
 public static class IcnsEncoder
 {
     // OSType and pixel size for each entry.
-    private static readonly (string OsType, uint Magic)[] IcnsTypes =
+    private static readonly (string OsType, uint Size)[] IcnsTypes =
     [
         ("ic07", 128),
         ("ic08", 256),

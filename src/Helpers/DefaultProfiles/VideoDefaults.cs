@@ -167,7 +167,7 @@ public static class VideoDefaults
     /// Runs the configure delegate on fresh default options, so each preset sets only the fields
     /// that differ from the defaults.
     /// </summary>
-    private static Preset<VideoProcessOptions> CreateDefault(string name, string category, System.Action<VideoProcessOptions> configure)
+    private static Preset<VideoProcessOptions> CreateDefault(string name, string category, Action<VideoProcessOptions> configure)
     {
         var options = new VideoProcessOptions();
         configure(options);
@@ -187,11 +187,11 @@ public static class VideoDefaults
     /// The 16-byte MD5 hash of the key becomes the Guid bytes, so a given preset name always yields
     /// the same Uid across runs.
     /// </summary>
-    private static System.Guid CreateDeterministicGuid(string key)
+    private static Guid CreateDeterministicGuid(string key)
     {
         byte[] bytes = Encoding.UTF8.GetBytes(key);
         byte[] hash = MD5.HashData(bytes);
-        return new System.Guid(hash);
+        return new Guid(hash);
     }
     #endregion
 }

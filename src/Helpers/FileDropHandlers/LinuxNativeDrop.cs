@@ -127,9 +127,9 @@ public static class LinuxNativeDrop
     private static GtkCallback _containerCallback;
     private static GSourceFunc _leaveIdleDelegate;
 
-    private static System.Action<string[]> _onFilesDropped;
-    private static System.Action _onDragOver;
-    private static System.Action _onDragLeave;
+    private static Action<string[]> _onFilesDropped;
+    private static Action _onDragOver;
+    private static Action _onDragLeave;
     private static ILogger _logger;
 
     private static bool _isDraggingOver = false;
@@ -148,9 +148,9 @@ public static class LinuxNativeDrop
     /// Enables native file drops bounded by an edge margin on the application's top-level GTK window.
     /// </summary>
     public static void Enable(
-        System.Action<string[]> onFilesDropped,
-        System.Action onDragOver = null,
-        System.Action onDragLeave = null,
+        Action<string[]> onFilesDropped,
+        Action onDragOver = null,
+        Action onDragLeave = null,
         ILogger logger = null)
     {
         _onFilesDropped = onFilesDropped;

@@ -202,7 +202,7 @@ public static class WindowsNativeDrop
             }
             catch (Exception ex)
             {
-                WindowsNativeDrop._logger?.WLog($"[Windows Drop] Format enumeration exception: {ex.Message}");
+                _logger?.WLog($"[Windows Drop] Format enumeration exception: {ex.Message}");
             }
 
             return paths;
