@@ -333,14 +333,14 @@ public class PresetJsonConverter<TData> : JsonConverter<Preset<TData>>
         // The factories are removed from a copy of the options; otherwise deserializing Preset
         // again would call this converter and recurse without end.
         var copy = new JsonSerializerOptions(options);
-        var copiedConverters = new List<JsonConverter>();
+        var presetConverters = new List<JsonConverter>();
         foreach (var c in copy.Converters)
         {
             if (c is PresetJsonConverterFactory || c is PresetExportJsonConverterFactory)
-                copiedConverters.Add(c);
+                presetConverters.Add(c);
         }
 
-        foreach (var c in copiedConverters)
+        foreach (var c in presetConverters)
         {
             copy.Converters.Remove(c);
         }
@@ -358,25 +358,25 @@ public class PresetJsonConverter<TData> : JsonConverter<Preset<TData>>
     {
         // Names pass through the naming policy; the options shown here set none, so plain property
         // names are written.
-        var nameConverter = options.PropertyNamingPolicy;
+        var namingPolicy = options.PropertyNamingPolicy;
 
         writer.WriteStartObject();
 
-        writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.Uid)) ?? nameof(value.Uid));
+        writer.WritePropertyName(namingPolicy?.ConvertName(nameof(value.Uid)) ?? nameof(value.Uid));
         writer.WriteStringValue(value.Uid);
 
-        writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.Name)) ?? nameof(value.Name));
+        writer.WritePropertyName(namingPolicy?.ConvertName(nameof(value.Name)) ?? nameof(value.Name));
         writer.WriteStringValue(value.Name);
 
-        writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.MediaType)) ?? nameof(value.MediaType));
+        writer.WritePropertyName(namingPolicy?.ConvertName(nameof(value.MediaType)) ?? nameof(value.MediaType));
         // MediaType is written as its integer value, so renumbering the enum changes what existing
         // files mean.
         writer.WriteNumberValue((int)value.MediaType);
 
-        writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.Category)) ?? nameof(value.Category));
+        writer.WritePropertyName(namingPolicy?.ConvertName(nameof(value.Category)) ?? nameof(value.Category));
         writer.WriteStringValue(value.Category);
 
-        writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.Data)) ?? nameof(value.Data));
+        writer.WritePropertyName(namingPolicy?.ConvertName(nameof(value.Data)) ?? nameof(value.Data));
         // Data is serialized with the caller's options, so converters for the data type still
         // apply.
         JsonSerializer.Serialize(writer, value.Data, options);
@@ -398,14 +398,14 @@ public class PresetExportJsonConverter<TData> : JsonConverter<Preset<TData>>
     public override Preset<TData>? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         var copy = new JsonSerializerOptions(options);
-        var copiedConverters = new List<JsonConverter>();
+        var presetConverters = new List<JsonConverter>();
         foreach (var c in copy.Converters)
         {
             if (c is PresetJsonConverterFactory || c is PresetExportJsonConverterFactory)
-                copiedConverters.Add(c);
+                presetConverters.Add(c);
         }
 
-        foreach (var c in copiedConverters)
+        foreach (var c in presetConverters)
         {
             copy.Converters.Remove(c);
         }
@@ -421,20 +421,20 @@ public class PresetExportJsonConverter<TData> : JsonConverter<Preset<TData>>
     /// <param name="options">the json options</param>
     public override void Write(Utf8JsonWriter writer, Preset<TData> value, JsonSerializerOptions options)
     {
-        var nameConverter = options.PropertyNamingPolicy;
+        var namingPolicy = options.PropertyNamingPolicy;
 
         writer.WriteStartObject();
 
-        writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.Name)) ?? nameof(value.Name));
+        writer.WritePropertyName(namingPolicy?.ConvertName(nameof(value.Name)) ?? nameof(value.Name));
         writer.WriteStringValue(value.Name);
 
-        writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.MediaType)) ?? nameof(value.MediaType));
+        writer.WritePropertyName(namingPolicy?.ConvertName(nameof(value.MediaType)) ?? nameof(value.MediaType));
         writer.WriteNumberValue((int)value.MediaType);
 
-        writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.Category)) ?? nameof(value.Category));
+        writer.WritePropertyName(namingPolicy?.ConvertName(nameof(value.Category)) ?? nameof(value.Category));
         writer.WriteStringValue(value.Category);
 
-        writer.WritePropertyName(nameConverter?.ConvertName(nameof(value.Data)) ?? nameof(value.Data));
+        writer.WritePropertyName(namingPolicy?.ConvertName(nameof(value.Data)) ?? nameof(value.Data));
         JsonSerializer.Serialize(writer, value.Data, options);
 
         writer.WriteEndObject();
