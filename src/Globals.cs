@@ -15,5 +15,5 @@ public class Globals
     /// <summary>
     /// Gets the Client ID
     /// </summary>
-    public static readonly string ClientId = System.Environment.MachineName;
+    public static readonly string ClientId = Environment.MachineName;
 }

@@ -35,7 +35,7 @@ public class FluxFileService
     public FluxFileService(ILogger logger)
     {
         _logger = logger;
-        _jsonPath = Path.Combine(Helpers.DirectoryHelper.DataDirectory, "files.json");
+        _jsonPath = Path.Combine(DirectoryHelper.DataDirectory, "files.json");
         // A missing or unreadable store leaves the empty default in place; a read failure is only
         // logged, so the next save overwrites the bad file.
         LoadData();
@@ -105,10 +105,9 @@ public class FluxFileService
                 default: return;
             }
             SaveDataLocked();
-            var fileRef = file;
             // Raised on a pool thread so subscribers that call back into this service do not
             // deadlock on the non-reentrant semaphore.
-            _ = Task.Run(() => OnFileAdded?.Invoke(fileRef));
+            _ = Task.Run(() => OnFileAdded?.Invoke(file));
         }
         catch (Exception ex)
         {
@@ -135,8 +134,7 @@ public class FluxFileService
                 return;
             match.State = state;
             SaveDataLocked();
-            var fileRef = match;
-            _ = Task.Run(() => OnFileStateChanged?.Invoke(fileRef));
+            _ = Task.Run(() => OnFileStateChanged?.Invoke(match));
         }
         catch (Exception ex)
         {
@@ -171,8 +169,7 @@ public class FluxFileService
                 match.FinalSize = new FileInfo(match.OutputFilePath).Length;
             }
             SaveDataLocked();
-            var fileRef = match;
-            _ = Task.Run(() => OnFileStateChanged?.Invoke(fileRef));
+            _ = Task.Run(() => OnFileStateChanged?.Invoke(match));
         }
         catch (Exception ex)
         {
@@ -199,8 +196,7 @@ public class FluxFileService
             match.ErrorMessage = errorMessage;
             match.Finished = DateTime.Now;
             SaveDataLocked();
-            var fileRef = match;
-            _ = Task.Run(() => OnFileStateChanged?.Invoke(fileRef));
+            _ = Task.Run(() => OnFileStateChanged?.Invoke(match));
         }
         catch (Exception ex)
         {
@@ -227,8 +223,7 @@ public class FluxFileService
             // Every progress tick rewrites the entire JSON file, so frequent calls cost a full
             // save each time.
             SaveDataLocked();
-            var fileRef = match;
-            _ = Task.Run(() => OnFileStateChanged?.Invoke(fileRef));
+            _ = Task.Run(() => OnFileStateChanged?.Invoke(match));
         }
         catch (Exception ex)
         {

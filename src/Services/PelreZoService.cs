@@ -1,6 +1,8 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
 using PelreZo.Flux.Interfaces;
+using PelreZo.Flux.Models;
+using PelreZo.Flux.Models.PelreZoModels;
 
 namespace PelreZo.Flux.Services;
 
@@ -67,7 +69,7 @@ public class PelreZoService : IDisposable
         response.EnsureSuccessStatusCode();
     }
     
-    public async Task<(System.IO.Stream content, string? fileName)> GetStreamAsync(string relativePath)
+    public async Task<(Stream content, string? fileName)> GetStreamAsync(string relativePath)
     {
         var response = await SendAsync(HttpMethod.Get, relativePath, null, completionOption: HttpCompletionOption.ResponseHeadersRead);
         if (!response.IsSuccessStatusCode)
@@ -78,7 +80,7 @@ public class PelreZoService : IDisposable
         var stream = await response.Content.ReadAsStreamAsync();
         var fileName = GetFileNameFromContentDisposition(response.Content.Headers.ContentDisposition);
         // replace the __SEP__ with the operating system's directory separator
-        fileName = fileName?.Replace("__SEP__", System.IO.Path.DirectorySeparatorChar.ToString());
+        fileName = fileName?.Replace("__SEP__", Path.DirectorySeparatorChar.ToString());
         fileName = ToRelativeFilePath(fileName);
         return (stream, fileName);
     }
@@ -94,12 +96,12 @@ public class PelreZoService : IDisposable
             return fileName;
 
         var parts = fileName
-            .Split(new[] { System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries)
+            .Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries)
             .Where(p => p != "." && p != "..");
-        var relative = string.Join(System.IO.Path.DirectorySeparatorChar, parts);
+        var relative = string.Join(Path.DirectorySeparatorChar, parts);
         // A rooted result, such as a drive-qualified name on Windows, is rejected rather than
         // trusted.
-        if (relative.Length == 0 || System.IO.Path.IsPathRooted(relative))
+        if (relative.Length == 0 || Path.IsPathRooted(relative))
             return null;
         return relative;
     }
@@ -135,14 +137,14 @@ public class PelreZoService : IDisposable
     /// </summary>
     /// <param name="mediaType">The type of library to get the files for</param>
     /// <returns>the status of the files from the server</returns>
-    public async Task<List<Models.PelreZoModels.LibraryFileModel>> GetServerFiles(string mediaType)
+    public async Task<List<LibraryFileModel>> GetServerFiles(string mediaType)
     {
         var response = await GetAsync("/flux/status/" + mediaType);
         response.EnsureSuccessStatusCode();
         var content = await response.Content.ReadAsStringAsync();
-        var status = JsonSerializer.Deserialize<Models.PelreZoModels.FluxSyncData>(content, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+        var status = JsonSerializer.Deserialize<FluxSyncData>(content, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
-        List<Models.PelreZoModels.LibraryFileModel> files = new();
+        List<LibraryFileModel> files = new();
         
         // Flattens all four server buckets into one list; a missing bucket or a null body adds
         // nothing.
@@ -203,10 +205,10 @@ public class PelreZoService : IDisposable
         return await _httpClient.SendAsync(request, cancellationToken);
     }
 
-    private static string BuildUrl(Models.AppSettings settings, string relativePath)
+    private static string BuildUrl(AppSettings settings, string relativePath)
         => settings.ServerUrl.TrimEnd('/') + "/" + relativePath.TrimStart('/');
 
-    private static void SetAuth(HttpRequestMessage request, Models.AppSettings settings)
+    private static void SetAuth(HttpRequestMessage request, AppSettings settings)
     {
         if (!string.IsNullOrWhiteSpace(settings.AccessToken))
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.AccessToken);
