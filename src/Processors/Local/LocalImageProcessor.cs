@@ -143,7 +143,7 @@ public class LocalImageProcessor : LocalProcessor<ImageFluxFile>
             else if (string.Equals("icns", options.Format, StringComparison.InvariantCultureIgnoreCase))
             {
                 file.OutputFilePath = Path.ChangeExtension(file.OutputFilePath, "icns");
-                await Helpers.IcnsEncoder.EncodeAsync(outputImage, file.OutputFilePath, cancellationToken);
+                await IcnsEncoder.EncodeAsync(outputImage, file.OutputFilePath, cancellationToken);
             }
             else
             {
@@ -236,7 +236,7 @@ public class LocalImageProcessor : LocalProcessor<ImageFluxFile>
         if (!string.IsNullOrWhiteSpace(file.OutputFormat))
         {
             // Replace variables in OutputFormat
-            var resolved = Helpers.VariablesHelper.ReplaceVariables(file.OutputFormat, metadata);
+            var resolved = VariablesHelper.ReplaceVariables(file.OutputFormat, metadata);
 
             // Ensure extension matches target specified by options.Format
             if (!resolved.EndsWith("." + targetExtension, StringComparison.OrdinalIgnoreCase))
